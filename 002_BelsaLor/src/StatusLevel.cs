@@ -1,0 +1,41 @@
+using System.Net.Http;
+
+namespace BelsaLor;
+
+/// <summary>
+/// Healthy is member 0, so an unset level shows as healthy. Off, NoProviderChosen and Unlicensed
+/// are states chosen by design and not faults, so they should not raise the alarms that Stale or
+/// Stopped do.
+/// </summary>
+public enum StatusLevel
+{
+    /// <summary>A provider has synced recently.</summary>
+    Healthy,
+
+    /// <summary>...but not recently enough โ€” probably sleeping, offline, or its task
+    /// has stopped firing
+    /// ([docs/design.md](docs/design.md) ยง6.6.3).</summary>
+    Stale,
+
+    /// <summary>A provider has stopped syncing. Nothing reruns it until its task fires again or
+    /// sign-in repeats
+    /// ([docs/design.md](docs/design.md) ยง6.6 rule 6). Decided from
+    /// <c>PauseState.json</c>, so it survives the app being stopped.</summary>
+    Stopped,
+
+    NeverSynced,
+
+    /// <summary>The user turned sync off โ€” nothing is failing and no alarm is wanted
+    /// ([docs/design.md](docs/design.md) ยง6.6).</summary>
+    Off,
+
+    /// <summary>No MasterCal provider is selected, which is by design, not an error
+    /// ([docs/design.md](docs/design.md) ยง6.4.2).</summary>
+    NoProviderChosen,
+
+    /// <summary>In Local mode MasterCal sends nothing to any server
+    /// ([docs/design.md](docs/design.md) ยง6.11). The VELRANEX provider still
+    /// syncs; this only clears the
+    /// source row.</summary>
+    Unlicensed,
+}

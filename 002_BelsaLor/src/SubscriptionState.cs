@@ -1,0 +1,18 @@
+namespace BelsaLor;
+
+/// <summary>Subscription state, the client's mirror of the server's
+/// ([docs/design.md](docs/design.md) ยง6.2). Trial and Active drive the operating
+/// machinery; <see cref="Expired"/> winds it down
+/// ([ยง6.16A](docs/design.md#616a-subscription-states-wind-down-and-expiry)).</summary>
+public enum SubscriptionState
+{
+    /// <summary>
+    /// NotActivated is member 0, so an unset state is neither Trial nor Active and does not drive
+    /// the operating machinery.
+    /// </summary>
+    NotActivated,
+    Trial,
+    Active,
+    ServerUnreachableInGrace,
+    Expired,
+}

@@ -1,0 +1,32 @@
+namespace BelsaLor;
+
+public enum SyncResult
+{
+    /// <summary>
+    /// Ok is member 0, so default(SyncResult) reads as success. Disabled, Busy and NoCredential
+    /// count as nothing having run and must not be folded into Ok or into a credential failure.
+    /// </summary>
+    Ok,
+    Failed,
+
+    /// <summary>The designated calendar is gone. NOT a credential problem โ€” see
+    /// <c>FindCalendar</c>: that case once showed a green row that hid this entirely
+    /// ([docs/design.md](docs/design.md) ยง6.6.7).</summary>
+    NoCalendar,
+
+    Busy,
+
+    /// <summary>There is no credential to use. Nothing having happened is also not a
+    /// credential problem โ€” it stays out of the health window
+    /// ([docs/design.md](docs/design.md) ยง6.6.7).</summary>
+    NoCredential,
+
+    NeedsSignIn,
+
+    /// <summary>Sync is turned off. Treated as "nothing ran" everywhere โ€”
+    /// the row goes grey, the recency clock is not advanced, and no prompt
+    /// follows a switch the person flipped themselves ([docs/design.md](docs/design.md)
+    /// ยง6.16A). Found on the 2026-08-23 Parallels pass: turning sync off left every
+    /// provider displaying "Synced" because this case did not exist.</summary>
+    Disabled,
+}

@@ -1,0 +1,13 @@
+namespace BelsaLor;
+
+/// <summary>The four tray glyphs ([docs/design.md](docs/design.md) ยง12.9).</summary>
+public enum TrayIconKind
+{
+    /// <summary>
+    /// Healthy is member 0, so an unset value shows the healthy glyph.
+    /// </summary>
+    Healthy,
+    Warning,
+    Problem,
+    Idle,
+}

@@ -1,0 +1,21 @@
+using System;
+using BelsaLor;
+
+namespace PortalCal.App;
+
+internal static class Program
+{
+    /// <summary>
+    /// WPF needs a single-threaded apartment thread to create its windows.
+    /// </summary>
+    [STAThread]
+    private static int Main()
+    {
+        // Assign edition and feed before creating the app, which may read them.
+        BelsaLor.Product.Current = PortalCalProduct.Instance;
+        BelsaLor.FeedProvider.Current = GenericFeedProvider.Instance;
+
+        var app = new BelsaLor.App.App();
+        return app.Run();
+    }
+}
