@@ -177,7 +177,7 @@ public partial class FlightHistoryWindow : Window
                     return;
                 }
                 var google_ = await GoogleSync.ConnectAsync(Path.GetFullPath(credentials),
-                    interactive: true, CancellationToken.None);
+                    allowPrompt: true, CancellationToken.None);
                 connection = google_;
                 // Checked before UseCalendarId so a deleted calendar is reported through ShowGone
                 // instead of being written to.
@@ -198,7 +198,7 @@ public partial class FlightHistoryWindow : Window
             else
             {
                 var graph = await GraphSync.ConnectAsync(AppConfig.ClientId,
-                    interactive: true, CancellationToken.None);
+                    allowPrompt: true, CancellationToken.None);
                 connection = graph;
                 // No calendar to use any more: nothing is written.
                 if (await graph.TryUseCalendarIdAsync(calId, CancellationToken.None) is null)

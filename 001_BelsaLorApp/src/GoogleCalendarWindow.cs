@@ -165,7 +165,7 @@ public partial class GoogleCalendarWindow : Window
                 return;
             }
 
-            using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(path), interactive: true);
+            using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(path), allowPrompt: true);
 
             Say($"Signed in as {google.SignedInAs}. Checking that '{k.Name}' still exists...");
 
@@ -320,7 +320,7 @@ public partial class GoogleCalendarWindow : Window
                 return;
             }
 
-            using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(path), interactive: true);
+            using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(path), allowPrompt: true);
 
             Say($"Signed in as {google.SignedInAs}. Creating '{name}'...");
             var newId = await google.CreateCalendarAsync(name);

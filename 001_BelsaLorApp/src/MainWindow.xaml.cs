@@ -271,7 +271,7 @@ public partial class MainWindow : Window
                     Detail.FontWeight = FontWeights.Normal;
                     try
                     {
-                        using var signed = await BelsaLor.GraphSync.GraphSync.ConnectAsync(AppConfig.ClientId, allowInteractive: true);
+                        using var signed = await BelsaLor.GraphSync.GraphSync.ConnectAsync(AppConfig.ClientId, allowPrompt: true);
                         Note("Signed in to Outlook as " + signed.SignedInAs + ". Press Sync now again to sync straight away.");
                     }
                     catch (Exception ex)
@@ -298,7 +298,7 @@ public partial class MainWindow : Window
                     Detail.FontWeight = FontWeights.Normal;
                     try
                     {
-                        using var signed = await BelsaLor.GoogleSync.GoogleSync.ConnectAsync(System.IO.Path.GetFullPath(path), allowInteractive: true);
+                        using var signed = await BelsaLor.GoogleSync.GoogleSync.ConnectAsync(System.IO.Path.GetFullPath(path), allowPrompt: true);
                         Note("Signed in to Google as " + signed.SignedInAs + ". Press Sync now again to sync straight away.");
                     }
                     catch (Exception ex)

@@ -123,7 +123,7 @@ public static class AppSettings
     /// <summary>
     /// Only the exact string "1" reads as true; any other stored value is false.
     /// </summary>
-    public static bool GetBool(Dictionary<string, string> s, string k, bool def)
+    public static bool GetBool(Dictionary<string, string> s, string k, bool def = false)
         => s.TryGetValue(k, out var v) ? v == "1" : def;
 
     public static int GetInt(Dictionary<string, string> s, string k, int def)

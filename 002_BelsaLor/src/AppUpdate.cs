@@ -220,7 +220,7 @@ public static class AppUpdate
                     anySent = true;
                     break;
                 case MailSend.Revoked:
-                case MailSend.Forbidden:
+                case MailSend.NoMailbox:
                     revoke(provider, ChangeEmail.StopReason(result));
                     break;
                 default:
@@ -352,14 +352,14 @@ public static class AppUpdate
         }
 
         var sig = InstallerSignature.Verify(dest);
-        if (!sig.Passed)
+        if (!sig.Ok)
         {
-            Logger.Log($"Update download REJECTED: {sig.Reason}");
+            Logger.Log($"Update download REJECTED: {sig.Detail}");
             TryDelete(dest);
             return (false, true, $"The downloaded file was not signed by {Product.Current.Name}'s publisher. It was deleted and was not run.");
         }
 
-        Logger.Log($"Update downloaded and verified ({status.LatestVersion}, {actualHash[..8]}..., {sig.Reason}). Launching installer.");
+        Logger.Log($"Update downloaded and verified ({status.LatestVersion}, {actualHash[..8]}..., {sig.Detail}). Launching installer.");
         try
         {
             Process.Start(new ProcessStartInfo { FileName = dest, UseShellExecute = true });

@@ -399,7 +399,7 @@ public static class ChangeEmail
                         ? $"{ProviderName(p)} has no mailbox"
                         : $"{ProviderName(p)} refused it");
                     break;
-                case MailSend.Unreachable:
+                case MailSend.Transient:
                     Logger.Log($"Email: test from {ProviderName(p)} could not reach the mail service.");
                     problems.Add($"{ProviderName(p)} could not be reached");
                     break;

@@ -39,9 +39,9 @@ public static class CredentialSetup
         var cred = new VelranexCredential { Username = username, Password = password, Url = normalised };
         var (probe, rung) = await VelranexFetcher.ProbeAsync(cred, ct);
 
-        // Only a Success status saves anything; every other status returns before the credential
+        // Only an Ok status saves anything; every other status returns before the credential
         // is written.
-        if (probe.Status == VelranexFetcher.FetchStatus.Success)
+        if (probe.Status == VelranexFetcher.FetchStatus.Ok)
         {
             // Saved before the settings update, so when clearing fails the result is still Ok and
             // the message says the details are saved.

@@ -113,17 +113,6 @@ public sealed class GoogleSync : IDisposable
     public static bool CoversMailScope(string? scopes)
         => (scopes ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Contains(MailScope);
 
-    /// <summary>Why a mail attempt did not place mail, as far as the app can tell from
-    /// Google's side - so a Revoked grant can drop the flag, which a transient failure
-    /// never may.</summary>
-    public enum MailSend
-    {
-        Sent,
-        Transient,   // don't know: keep the flag
-        Revoked,     // grant gone or lacking the scope: drop the flag
-        NoMailbox,   // this account has no Gmail; the grant itself is still valid
-    }
-
     /// <summary>
     /// A new flow is built on each call, reading the credentials file each time; it throws when
     /// that file is missing, which callers here catch.

@@ -247,7 +247,7 @@ public static class GoogleSyncPass
         }
 
         // Never opens a browser: scheduled runs stay silent.
-        using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(gCredPath), allowBrowser: false);
+        using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(gCredPath), allowPrompt: false);
         Logger.Log($"Google connected as {google.SignedInAs}.");
         // Connecting without a browser succeeded, so any stored sign-in-required pause is lifted.
         Providers.ClearSignInRequiredIfSet(gs, "google");
@@ -639,7 +639,7 @@ public static class GoogleSyncPass
             var credPath = GoogleSync.FindCredentialsFile();
             if (credPath == null) return; // nothing to authorize - quiet skip
 
-            using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(credPath), allowBrowser: false);
+            using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(credPath), allowPrompt: false);
             google.UseCalendarId(calId);
             var overnight = FeedClock.Now;
             var id = await google.UpsertAlertAsync(
@@ -716,7 +716,7 @@ public static class GoogleSyncPass
 
         try
         {
-            using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(credPath), allowBrowser: false);
+            using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(credPath), allowPrompt: false);
             var gCalChosen = gs.GetValueOrDefault("GoogleCalendarId", "");
             if (!string.IsNullOrWhiteSpace(gCalChosen)) google.UseCalendarId(gCalChosen);
             try { await google.DeleteHeartbeatAsync(hbId); } catch { }

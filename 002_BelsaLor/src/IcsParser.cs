@@ -130,8 +130,8 @@ public static class IcsParser
                     }
                     else raw.Add(new RawEvent(ev,
                         cur.TryGetValue("RRULE", out var rr) ? rr.Value?.Trim() : null,
-                        DateList(rdates),
                         DateList(exdates),
+                        DateList(rdates),
                         cur.TryGetValue("RECURRENCE-ID", out var rid) ? ParseDate(rid).Value : null));
                 }
                 cur = null;

@@ -227,16 +227,4 @@ namespace BelsaLor
             return null;
         }
     }
-
-    public enum LicenceState
-    {
-        NotConfigured,  // built without a public key - nothing this PC can check
-        Missing,        // no licence file here
-        Unreadable,     // a file that is not a licence, or not one this build understands
-        Invalid,        // parses, but the signature does not verify
-        WrongMachine,
-        NotYetValid,
-        Expired,        // signed, right PC, but dated - the subscription ending
-        Valid,
-    }
 }

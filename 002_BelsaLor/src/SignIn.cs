@@ -45,7 +45,7 @@ public static class SignIn
         {
             // The connection is only used to read the signed-in name and is disposed before Done
             // runs.
-            using var ms = await GraphSync.ConnectAsync(AppConfig.ClientId, interactive: true, ct);
+            using var ms = await GraphSync.ConnectAsync(AppConfig.ClientId, allowPrompt: true, ct);
             who = ms.SignedInAs;
         }
         catch (Exception ex) { return new SignInResult(false, AuthProblem.For(ex, "Outlook sign-in failed: "), false); }
@@ -64,7 +64,7 @@ public static class SignIn
         {
             // The full path is passed so a relative location from FindCredentialsFile does not
             // depend on the working directory later.
-            using var gs = await GoogleSync.ConnectAsync(Path.GetFullPath(cred), interactive: true, ct);
+            using var gs = await GoogleSync.ConnectAsync(Path.GetFullPath(cred), allowPrompt: true, ct);
             who = gs.SignedInAs;
         }
         catch (Exception ex) { return new SignInResult(false, AuthProblem.For(ex, "Google sign-in failed: "), false); }

@@ -85,6 +85,9 @@ public static class SyncInvocation
         var result = new InvocationResult(outlook, google);
         // Announced only after both passes, with Ok covering both verdicts.
         FeedRecord.Announce(feed, cfg, result.Ok);
+        // An email failure is logged and does not change the result.
+        try { await FeedRecord.AnnounceEmailAsync(feed, cfg, result.Ok); }
+        catch (Exception ex) { Logger.Log($"Email: {ex.Message}"); }
         return result;
     }
 
