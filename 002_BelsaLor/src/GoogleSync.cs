@@ -160,7 +160,7 @@ public sealed class GoogleSync : IDisposable
             new SealedDataStore(AppPaths.GoogleTokens));
         // Log what Google attached, so a missing scope can be told apart from a revoked grant.
         Logger.Log($"Email: Google granted {cred.Token.Scope ?? "(no scope list)"}");
-        var token = await cred.GetAccessTokenForRequestAsync(ct: ct);
+        var token = await cred.GetAccessTokenForRequestAsync(cancellationToken: ct);
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var me = JsonDocument.Parse(await http.GetStringAsync(
@@ -187,7 +187,7 @@ public sealed class GoogleSync : IDisposable
             if (!CoversMailScope(stored.Scope))
                 return MailSend.Revoked; // a stored grant that cannot send, so don't
             var cred = new UserCredential(flow, MailUser, stored);
-            token = await cred.GetAccessTokenForRequestAsync(ct: ct);
+            token = await cred.GetAccessTokenForRequestAsync(cancellationToken: ct);
         }
         catch (Google.Apis.Auth.OAuth2.Responses.TokenResponseException)
         {
@@ -288,7 +288,7 @@ public sealed class GoogleSync : IDisposable
         if (stored is null || string.IsNullOrEmpty(stored.RefreshToken))
             throw new SignInRequiredException("google", "no stored Google sign-in to refresh");
         var credential = new UserCredential(flow, "user", stored);
-        try { await credential.GetAccessTokenForRequestAsync(ct: ct); }
+        try { await credential.GetAccessTokenForRequestAsync(cancellationToken: ct); }
         catch (TokenResponseException ex) when (
             string.Equals(ex.Error?.Error, "invalid_grant", StringComparison.Ordinal))
         {
@@ -332,7 +332,7 @@ public sealed class GoogleSync : IDisposable
         var svc = new CalendarService(InitializerFor(credential));
         var sync = new GoogleSync(svc);
         using var http = new HttpClient();
-        var token = await credential.GetAccessTokenForRequestAsync(ct: ct);
+        var token = await credential.GetAccessTokenForRequestAsync(cancellationToken: ct);
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         // A failed userinfo call is not an error: SignedInAs stays empty and the session still
         // returns.
