@@ -383,12 +383,16 @@ public static class Subscription
         catch { }   // unreadable reply changes nothing - state is still whatever the last good check said
     }
 
+    /// <summary>What answers in the license server's place, set only by a test's own call; null
+    /// (always, in the program) is the real server.</summary>
+    internal static HttpMessageHandler? Server { get; set; }
+
     private static HttpClient NewClient()
     {
         // The 15-second connect timeout sits inside the 20-second overall timeout. Hitting the
         // overall timeout surfaces as TaskCanceledException.
-        var handler = new SocketsHttpHandler { ConnectTimeout = TimeSpan.FromSeconds(15) };
-        return new(handler)
+        var handler = Server ?? new SocketsHttpHandler { ConnectTimeout = TimeSpan.FromSeconds(15) };
+        return new(handler, disposeHandler: Server is null)
         {
             Timeout = TimeSpan.FromSeconds(20),
             DefaultRequestHeaders = { Accept = { new MediaTypeWithQualityHeaderValue("application/json") } },
