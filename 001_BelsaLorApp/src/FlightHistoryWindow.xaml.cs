@@ -93,7 +93,7 @@ public partial class FlightHistoryWindow : Window
         ResultBox.Visibility = Visibility.Collapsed;
         // The calendar choice may have changed in the dialog, so settings and archive stats are
         // read again before the buttons are reset.
-        ApplyPutBack(busy: false, have: EventArchive.Stats(AppPaths.Archive).events > 0);
+        ApplyPutBack(busy: false, have: EventArchive.Stats(AppPaths.Archive).Count > 0);
     }
 
     void SetBusy(bool on)
@@ -101,7 +101,7 @@ public partial class FlightHistoryWindow : Window
         _busy = on;
         // The archive is re-read on each call, so an archive that changed meanwhile is reflected
         // when the buttons come back.
-        var have = EventArchive.Stats(AppPaths.Archive).events > 0;
+        var have = EventArchive.Stats(AppPaths.Archive).Count > 0;
         ApplyPutBack(on, have);
         SaveButton.IsEnabled = !on && have;
     }
@@ -208,7 +208,7 @@ public partial class FlightHistoryWindow : Window
                 }
                 DisplaySignature.ApplyOutlook(cfg);
 
-                var owned = await graph.GetOwnedEventsAsync(skip: null, CancellationToken.None);
+                var owned = await graph.GetOwnedEventsAsync(known: null, CancellationToken.None);
                 missing = HistoryRestore.Missing(archive, owned.Keys);
                 create = ev => graph.CreateAsync(ev, CancellationToken.None);
             }

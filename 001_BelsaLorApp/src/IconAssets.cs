@@ -1,5 +1,4 @@
 using System.Windows.Media.Imaging;
-using BelsaLor.Core;
 
 namespace BelsaLor.App;
 

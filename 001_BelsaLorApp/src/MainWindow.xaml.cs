@@ -5,7 +5,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using BelsaLor.Core;
 
 namespace BelsaLor.App;
 
@@ -271,7 +270,7 @@ public partial class MainWindow : Window
                     Detail.FontWeight = FontWeights.Normal;
                     try
                     {
-                        using var signed = await BelsaLor.GraphSync.GraphSync.ConnectAsync(AppConfig.ClientId, allowPrompt: true);
+                        using var signed = await GraphSync.ConnectAsync(AppConfig.ClientId, allowPrompt: true);
                         Note("Signed in to Outlook as " + signed.SignedInAs + ". Press Sync now again to sync straight away.");
                     }
                     catch (Exception ex)
@@ -284,7 +283,7 @@ public partial class MainWindow : Window
                 case SyncPrompt.GoogleSignIn:
                     // Not the silent sign-in the engine does on its own: this one may
                     // ask the user.
-                    var path = BelsaLor.GoogleSync.GoogleSync.FindCredentialsFile();
+                    var path = GoogleSync.FindCredentialsFile();
                     // Without the credentials file no interactive sign-in can start, so it stops
                     // before showing a progress line.
                     if (path is null)
@@ -298,7 +297,7 @@ public partial class MainWindow : Window
                     Detail.FontWeight = FontWeights.Normal;
                     try
                     {
-                        using var signed = await BelsaLor.GoogleSync.GoogleSync.ConnectAsync(System.IO.Path.GetFullPath(path), allowPrompt: true);
+                        using var signed = await GoogleSync.ConnectAsync(System.IO.Path.GetFullPath(path), allowPrompt: true);
                         Note("Signed in to Google as " + signed.SignedInAs + ". Press Sync now again to sync straight away.");
                     }
                     catch (Exception ex)
@@ -311,7 +310,7 @@ public partial class MainWindow : Window
                     Note("No calendars are switched on, so there is nothing to sync into. Turn one on in Settings.");
                     break;
                 case SyncPrompt.NeverPicked:
-                    Note(Core.Product.Current.Name + " does not know which calendar you use yet. Choose Outlook or Google Calendar in Settings.");
+                    Note(Product.Current.Name + " does not know which calendar you use yet. Choose Outlook or Google Calendar in Settings.");
                     break;
             }
         }
@@ -517,11 +516,11 @@ public partial class MainWindow : Window
                 // Up to date is in here too, so a setup that is not finished yet still
                 // gets its button. What is still needed is decided in one place,
                 // SetupState.
-                switch (SetupState.Needs(settings, hasCredentials: VelranexFetcher.LoadCredentialDetailed().Item2 == VelranexFetcher.CredentialStatus.Ok))
+                switch (SetupState.Needs(settings, credentialStored: VelranexFetcher.LoadCredentialDetailed().Item2 == VelranexFetcher.CredentialStatus.Ok))
                 {
                     case SyncPrompt.Credentials:
                         _fix = FixAction.Password;
-                        FixButton.Content = "Set up " + Core.Product.Current.Name;
+                        FixButton.Content = "Set up " + Product.Current.Name;
                         FixButton.Visibility = Visibility.Visible;
                         break;
                     case SyncPrompt.NeverPicked:

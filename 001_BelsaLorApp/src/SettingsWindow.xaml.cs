@@ -75,7 +75,7 @@ public partial class SettingsWindow : Window
             "trial with no key; when you subscribe, your license key goes here. Set these once.")),
         SettingGroup.Running => ("Starting up",
             "Whether " + Product.Current.Name + " runs on its own, and whether it opens a window when it does."),
-        SettingGroup.Calendar => ("What gets synced", $"Which calendars {Product.Current.Name} writes to, and which calendar in each. " +
+        SettingGroup.Sync => ("What gets synced", $"Which calendars {Product.Current.Name} writes to, and which calendar in each. " +
             $"Pick at least one - {Product.Current.Name} cannot sync anywhere until you do."),
         SettingGroup.Notify => ("Notifications", Ui.T(
             "How you hear about schedule changes: pop-ups on this PC, email, or both. Neither " +
@@ -270,7 +270,7 @@ public partial class SettingsWindow : Window
 
     UIElement? ActionRowFor(SettingGroup g) => g switch
     {
-        SettingGroup.Calendar => RewriteRow(),
+        SettingGroup.Sync => RewriteRow(),
         SettingGroup.Notify => TestNotifyRow(),
         _ => null
     };
@@ -406,8 +406,8 @@ public partial class SettingsWindow : Window
             // With no calendar switched on there is nothing to sync to yet - open the group that chooses one.
             if (!Providers.Any(AppSettings.Load()))
             {
-                ShowGroup(SettingGroup.Calendar);
-                _expanders[SettingGroup.Calendar].BringIntoView();
+                ShowGroup(SettingGroup.Sync);
+                _expanders[SettingGroup.Sync].BringIntoView();
                 return;
             }
 
@@ -922,7 +922,7 @@ public partial class SettingsWindow : Window
                     : "";
                 return startup + wake;
             }
-            case SettingGroup.Calendar:
+            case SettingGroup.Sync:
             {
                 var calendars = new List<string>();
                 if (B("SyncOutlook")) calendars.Add("Outlook");

@@ -1,5 +1,4 @@
 using System.Windows.Threading;
-using BelsaLor.Core;
 
 namespace BelsaLor.App;
 

@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.IO;
 using WinFormsApp = System.Windows.Forms;
-using BelsaLor.Core;
 
 namespace BelsaLor.App;
 

@@ -15,6 +15,9 @@ public class FeedSource
     /// <summary>A feed read from an ICS file rather than downloaded.</summary>
     public FeedSource(string path) => _path = path;
 
+    /// <summary>Sync now: fetch even inside the feed's back-off window.</summary>
+    public bool IgnoreRateLimit { get; init; }
+
     /// <summary>The integrity check of the last parse; null before one.</summary>
     public FeedGuard.FeedCheck? Check { get; private set; }
 
@@ -32,7 +35,7 @@ public class FeedSource
     {
         if (_fetched is { } done) return (done, false);
         _fetched = _path is null
-            ? await VelranexFetcher.FetchAsync(credential)
+            ? await VelranexFetcher.FetchAsync(credential, ignoreBackoff: IgnoreRateLimit)
             : new VelranexFetcher.FetchResult(VelranexFetcher.FetchStatus.Ok, await File.ReadAllTextAsync(_path), null, CurlRan: false);
         return (_fetched, true);
     }

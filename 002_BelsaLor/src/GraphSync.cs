@@ -464,7 +464,7 @@ public sealed class GraphSync : IDisposable
     }
 
     /// <summary>All calendars of the mailbox as (id, name, isDefault).</summary>
-    public async Task<List<(string, string, bool)>> ListCalendarsAsync(CancellationToken ct = default)
+    public async Task<List<(string Id, string Name, bool IsDefault)>> ListCalendarsAsync(CancellationToken ct = default)
     {
         var calendars = new List<(string, string, bool)>();
         var resp = await _http.GetAsync("me/calendars?$select=id,name,isDefaultCalendar&$top=100", ct);

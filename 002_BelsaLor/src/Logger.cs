@@ -22,7 +22,7 @@ namespace BelsaLor
         // "VELRANEX's" is not a legal kernel-object name).
         static string RotateMutexName => @"Local\" + Product.Current.Name + "LogRotate";
 
-        public static Action<string> Echo { get; set; } = Console.WriteLine;
+        public static Action<string>? Echo { get; set; } = Console.WriteLine;
 
         public static void Log(string msg)
         {

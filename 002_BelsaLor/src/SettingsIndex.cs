@@ -51,4 +51,14 @@ public enum SettingGroup
     Alerts,
     Calendar,
     Diagnostics,
+
+    // The names the Settings and main windows use for the same sections.
+    Start = GettingStarted,
+    Licence = GettingStarted,
+    Running = Startup,
+    Choice = Sync,
+    Notify = Notifications,
+    Safety = Alerts,
+    Appearance = Calendar,
+    Troubleshooting = Diagnostics,
 }

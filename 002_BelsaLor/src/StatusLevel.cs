@@ -38,4 +38,11 @@ public enum StatusLevel
     /// syncs; this only clears the
     /// source row.</summary>
     Unlicensed,
+
+    // The names the main window uses for the same levels.
+    UpToDate = Healthy,
+    Warning = Stale,
+    Problem = Stopped,
+    NeedsSetup = NoProviderChosen,
+    NeedsLicence = Unlicensed,
 }

@@ -15,4 +15,11 @@ public enum SubscriptionState
     Active,
     ServerUnreachableInGrace,
     Expired,
+
+    // The names the main and Settings windows use for the same states. The buy link that
+    // RunningLow shows belongs to the trial: it runs out unless a key is entered.
+    NotConfigured = NotActivated,
+    RunningLow = Trial,
+    Grace = ServerUnreachableInGrace,
+    Ended = Expired,
 }

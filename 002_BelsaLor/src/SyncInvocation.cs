@@ -14,7 +14,8 @@ public static class SyncInvocation
     public static async Task<InvocationResult> RunAsync(
         bool forceRewrite = false,
         FeedSource? feed = null,
-        Func<SyncResult, Task<bool>>? recover = null)
+        Func<SyncResult, Task<bool>>? recover = null,
+        bool ignoreRateLimit = false)
     {
         // Check the subscription with Lemon Squeezy at most once a day, before deciding whether to run at all.
         await Subscription.RefreshIfDueAsync();
@@ -43,7 +44,7 @@ public static class SyncInvocation
         // Reset after a permitted run, so a later refusal is logged again.
         _saidUnlicensed = false;
 
-        feed ??= new FeedSource();
+        feed ??= new FeedSource { IgnoreRateLimit = ignoreRateLimit };
         var outlook = await SyncPass.RunAsync(forceRewrite, feed);
 
         // Recovery is tried at most twice, and only for a missing calendar or a missing

@@ -202,9 +202,9 @@ public sealed class SyncLoop : IAsyncDisposable
 
 	public Task<InvocationResult?> RunNowAsync() => RunOnceAsync(_cts.Token);
 
-	public Task<InvocationResult?> RunNowAsync(bool forceRewrite)
-		=> forceRewrite
-			? RunOnceAsync(_cts.Token, _ => SyncInvocation.RunAsync(forceRewrite: true))
+	public Task<InvocationResult?> RunNowAsync(bool forceRewrite = false, bool ignoreRateLimit = false)
+		=> forceRewrite || ignoreRateLimit
+			? RunOnceAsync(_cts.Token, _ => SyncInvocation.RunAsync(forceRewrite, ignoreRateLimit: ignoreRateLimit))
 			: RunOnceAsync(_cts.Token);
 
 	private async Task<InvocationResult?> RunOnceAsync(

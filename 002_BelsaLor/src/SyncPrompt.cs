@@ -22,4 +22,15 @@ public enum SyncPrompt
     Providers,
     OutlookSignIn,
     GoogleSignIn,
+
+    // The names the main and Settings windows use for the same prompts.
+    Credentials = Credential,
+    Override = OutlookCalendar,
+    GraphNoCalendar = OutlookCalendar,
+    GoogleNoCalendar = GoogleCalendar,
+    GraphSignIn = OutlookSignIn,
+    NeverPicked = Providers,
+    NoProvider = Providers,
+    AllOff = NothingRan,
+    NothingConfigured = NothingRan,
 }

@@ -29,4 +29,9 @@ public enum SyncResult
     /// ยง6.16A). Found on the 2026-08-23 Parallels pass: turning sync off left every
     /// provider displaying "Synced" because this case did not exist.</summary>
     Disabled,
+
+    // The names the rebuild window uses for the same results.
+    NotSignedIn = NeedsSignIn,
+    NotConfigured = NoCredential,
+    OutlookOff = Disabled,
 }

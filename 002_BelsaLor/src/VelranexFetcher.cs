@@ -173,13 +173,14 @@ public static class VelranexFetcher
         TimeSpan.FromSeconds(maxTimeSeconds + WatchdogGraceSeconds);
 
     // Records which rung finally worked, and says so in the log.
-    public static async Task<FetchResult> FetchAsync(VelranexCredential cred, CancellationToken ct = default)
+    // ignoreBackoff: a fetch the person asked for (Sync now) is sent even inside a back-off window.
+    public static async Task<FetchResult> FetchAsync(VelranexCredential cred, CancellationToken ct = default, bool ignoreBackoff = false)
     {
         var rungs = FeedProvider.Current.Rungs;
         var start = RememberedRung(AppSettings.Load(), rungs.Count);
 
         var (result, rung) = await WalkLadderAsync(rungs, start,
-            o => FetchWithAsync(cred, o, ct),
+            o => FetchWithAsync(cred, o, ct, ignoreBackoff),
             () => Task.Delay(TimeSpan.FromSeconds(30), ct));
 
         if (result.Status == FetchStatus.Ok && rung != start)
@@ -192,7 +193,7 @@ public static class VelranexFetcher
         return result;
     }
 
-    private static async Task<FetchResult> FetchWithAsync(VelranexCredential cred, FetchOptions opts, CancellationToken ct)
+    private static async Task<FetchResult> FetchWithAsync(VelranexCredential cred, FetchOptions opts, CancellationToken ct, bool ignoreBackoff = false)
     {
         var blockPath = AppPaths.BlockedUntil;
         var host = NetworkReady.HostOf(cred.Url);
@@ -203,7 +204,7 @@ public static class VelranexFetcher
         // BackoffFor(int.MaxValue) is the longest 403 wait, 60 minutes, so a stamp more than an
         // hour ahead of now is cut back to now + 60 minutes.
         blockUntil = ClampStamp(blockPath, blockUntil, blockLevel, host, now, BackoffFor(int.MaxValue));
-        if (IsBlockedAt(DateTime.Now, blockUntil))
+        if (!ignoreBackoff && IsBlockedAt(DateTime.Now, blockUntil))
         {
             return new FetchResult(FetchStatus.NetworkError, null,
                 Error: $"{Srv} declined an earlier request; not asking again until {blockUntil:t}.",
@@ -217,7 +218,7 @@ public static class VelranexFetcher
         // QuietBackoffFor(int.MaxValue) is the longest silence wait, 720 minutes, so a silence
         // stamp more than 12 hours ahead is cut back to that.
         quietUntil = ClampStamp(quietPath, quietUntil, quietMisses, host, now, QuietBackoffFor(int.MaxValue));
-        if (IsBlockedAt(DateTime.Now, quietUntil))
+        if (!ignoreBackoff && IsBlockedAt(DateTime.Now, quietUntil))
         {
             return new FetchResult(FetchStatus.NetworkError, null,
                 Error: $"{Srv} did not answer the last {quietMisses} requests; not asking again until {quietUntil:t}.",

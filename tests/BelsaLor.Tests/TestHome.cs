@@ -19,7 +19,7 @@ internal static class TestHome
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        Directory.CreateDirectory(Path.Combine(Root, "local"));
         Environment.SetEnvironmentVariable("BELSALOR_HOME", Root);
         Environment.SetEnvironmentVariable("PORTALCAL_HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
