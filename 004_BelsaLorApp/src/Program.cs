@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using BelsaLor;
-using BelsaLor.Ui;
 
 namespace BelsaLor.App;
 
