@@ -35,6 +35,10 @@ internal static class TestHome
                 foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) System.IO.File.Delete(f);
         Product.Current = BelsaLorProduct.Instance;
         FeedProvider.Current = VelranexPlusProvider.Instance;
+        // What an earlier test read stays in the engine's statics: the feed's zone and the
+        // reading settings.
+        FeedClock.Reset();
+        DisplaySignature.ApplyReading(new());
     }
 
     /// <summary>A file in the test home.</summary>
