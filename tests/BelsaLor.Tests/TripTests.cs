@@ -84,4 +84,16 @@ public class TripTests
         Assert.StartsWith("06:00 - 18:00", FeedProvider.Current.Events.Body(code));
         Assert.False(FeedProvider.Current.Events.ShowsAsAllDay(events.Single(e => e.IsTrip)));
     }
+
+    [Fact]
+    public void ARepeatingEvent_LeavesOutItsExcludedDate_AndKeepsItsAddedOne()
+    {
+        var feed = "BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nUID:U1234-CalendarReserve-20261102\r\nSUMMARY:RSV Reserve\r\n" +
+                   "DTSTART:20261102T060000\r\nDTEND:20261102T180000\r\nRRULE:FREQ=DAILY;COUNT=3\r\n" +
+                   "EXDATE:20261103T060000\r\nRDATE:20261110T060000\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+
+        var days = IcsParser.Parse(feed, new DateTime(2026, 10, 1)).Select(e => e.Start!.Value.Day);
+
+        Assert.Equal(new[] { 2, 4, 10 }, days.Order());
+    }
 }
