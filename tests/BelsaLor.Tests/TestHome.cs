@@ -25,6 +25,7 @@ internal static class TestHome
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
         Logger.Echo = _ => { };
         CredentialProtection.SetPilotKey(RandomNumberGenerator.GetBytes(32));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
     }
 
     /// <summary>Empties the home folder, so a test starts as a new install does.</summary>
