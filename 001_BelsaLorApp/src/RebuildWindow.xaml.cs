@@ -234,7 +234,7 @@ public partial class RebuildWindow : Window
 
             // Busy still counts as success because a running pass will fill the calendar. Any
             // archive write failure turns the result red even when the sync itself succeeded.
-            var ok = failed == 0 && pass is not (SyncResult.NotSignedIn or SyncResult.NotConfigured or SyncResult.OutlookOff);
+            var ok = failed == 0 && pass is SyncResult.Ok or SyncResult.Busy;
             var message = pass switch
             {
                 SyncResult.Ok when written > 0 =>

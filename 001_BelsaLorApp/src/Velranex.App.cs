@@ -136,7 +136,7 @@ public class App : Application
         // The variable must be in place before the first AppPaths access in
         // this process.
         if (profile is not null)
-            Environment.SetEnvironmentVariable(AppPaths.ProfileVariable, profile);
+            Environment.SetEnvironmentVariable(Product.Current.ProfileVariable, profile);
 
         // Refused up front: an unwritable state folder would otherwise fail
         // later, at the first log line.

@@ -226,7 +226,8 @@ public static class ChangeDetector
             var remCodes = remTrips.Where(t => !handledRem.Contains(t.Uid)).ToList();
             var newNonTrip = newPoints.Where(e => !e.IsTrip && Recent(e)).OrderBy(e => e.Start ?? DateTime.MaxValue).ToList();
             var remNonTrip = removedPoints.Where(e => !e.IsTrip && RecentStored(e)).OrderBy(e => e.SortKey, StringComparer.Ordinal).ToList();
-            var hotelChanges = current.Where(e => e.IsTrip && Recent(e))
+            // A flight cut from a trip that is itself in the feed leaves the change to its trip.
+            var hotelChanges = current.Where(e => e.IsTrip && Recent(e) && !(TripSplitter.IsFlight(e) && curByUid.ContainsKey(e.SeriesUid!)))
                 .OrderBy(e => e.Start ?? DateTime.MaxValue)
                 .Where(c => prevByUid.TryGetValue(c.Uid, out var p) && p.Hotel != c.HotelSignature)
                 .ToList();

@@ -11,10 +11,10 @@ namespace BelsaLor;
 public static class FeedRecord
 {
     /// <summary>Records the feed this sync read, and returns what changed since the last
-    /// record; null when no pass read a feed.</summary>
+    /// record; null when no pass read a feed, or the passes refused it as empty.</summary>
     public static ChangeReport? Save(FeedSource feed, Dictionary<string, string> settings)
     {
-        if (feed.Events is not { } events) return null;
+        if (feed.Events is not { } events || FeedGuard.IsEmpty(feed.Unfiltered ?? events.Count)) return null;
         var report = FeedProvider.Current.Events.Analyze(events, ChangeDetector.LoadState()!, BulkThreshold(settings));
         foreach (var line in report.Messages) Logger.Log("Change: " + line);
         if (report.Changed)
@@ -27,6 +27,7 @@ public static class FeedRecord
         }
         var (total, added, merged) = EventArchive.Merge(AppPaths.Archive, events);
         if (merged && added > 0) Logger.Log($"Flight history: {added} added, {total} kept.");
+        if (merged) EventArchive.Export(AppPaths.Archive, AppPaths.DocumentsArchive);
         return report;
     }
 

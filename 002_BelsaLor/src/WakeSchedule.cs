@@ -15,10 +15,10 @@ public static class WakeSchedule
     /// <summary>A firing this long after its time was a PC resumed by hand, not by the timer.</summary>
     private static readonly TimeSpan LateAfter = TimeSpan.FromMinutes(15);
 
-    /// <summary>The hours a stored level names, or null for "Off" and anything unreadable.</summary>
+    /// <summary>The hours a stored level names, or null for "Off" and anything not one of <see cref="Choices"/>.</summary>
     public static int? Hours(string? value)
     {
-        var digits = new string((value ?? "").Where(char.IsDigit).ToArray());
+        var digits = Array.IndexOf(Choices, value) > 0 ? new string(value!.Where(char.IsDigit).ToArray()) : "";
         return int.TryParse(digits, out var h) && h > 0 ? h : null;
     }
 

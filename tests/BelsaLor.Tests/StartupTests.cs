@@ -39,6 +39,8 @@ public class StartupTests
 
         Assert.Equal(4, hours);
         Assert.Null(WakeSchedule.Hours("Off"));
+        // Only a level Settings offers arms the timer: a stored "4" reads as Off there.
+        Assert.Null(WakeSchedule.Hours("4"));
         Assert.Null(WakeSchedule.NextWake(now, null, WakeSchedule.Hours("Off"), TimeSpan.FromMinutes(5)));
         // Four hours after the last completed pass...
         Assert.Equal(now.AddHours(3), WakeSchedule.NextWake(now, now.AddHours(-1), hours, TimeSpan.FromMinutes(5)));

@@ -14,14 +14,15 @@ public class SyncTests
         TestHome.File("update_check.json", $"{{\"LastSuccessUtc\":\"{DateTimeOffset.UtcNow:O}\",\"LastCheckOk\":true}}");
     }
 
-    /// <summary>The feed of TripTests with one trip ten days ahead, whose hotel is given.</summary>
+    /// <summary>The feed of TripTests with one trip ten days ahead, whose hotel (after its one
+    /// flight) is given.</summary>
     static string Feed(string hotel)
     {
         var day = DateTime.Today.AddDays(10);
         return TripTests.Feed().Replace("END:VCALENDAR",
             $"BEGIN:VEVENT\r\nUID:U1234-W5678-{day:yyyyMMdd}\r\nSUMMARY:W5678 Trip\r\n" +
             $"DTSTART;TZID=America/Chicago:{day:yyyyMMdd}T060000\r\nDTEND;TZID=America/Chicago:{day:yyyyMMdd}T200000\r\n" +
-            $"DESCRIPTION:Report: 06:00\\nHotel: {hotel}\r\nEND:VEVENT\r\nEND:VCALENDAR");
+            $"DESCRIPTION:Report: 06:00\\n{day:MMMdd} UA1 ORD 0700 DEN 0830\\nHotel: {hotel}\r\nEND:VEVENT\r\nEND:VCALENDAR");
     }
 
     /// <summary>What a pass does with the feed (fetch once, parse), then the record of the sync.</summary>
@@ -45,7 +46,7 @@ public class SyncTests
     }
 
     [Fact]
-    public async Task TheSecondRecord_ReportsTheChangedTrip_AndTheFlightHistoryKeepsThePastOne()
+    public async Task TheSecondRecord_ReportsTheChangedTrip_AndTheFlightHistoryKeepsThePastOne_InDocumentsToo()
     {
         var cfg = new Dictionary<string, string>();
 
@@ -56,6 +57,33 @@ public class SyncTests
         Assert.Equal($"Hotel/transportation change: W5678 ({DateTime.Today.AddDays(10):MMMdd} 06:00)", Assert.Single(second!.Messages));
         Assert.Contains(EventArchive.Load(AppPaths.Archive), e => e.Uid == "U1234-W1234-20261102");
         Assert.DoesNotContain(EventArchive.Load(AppPaths.Archive), e => e.Uid.Contains("W5678"));
+        Assert.StartsWith(Path.Combine(TestHome.Root, "Documents"), AppPaths.DocumentsArchive);
+        Assert.Equal(File.ReadAllText(AppPaths.Archive), File.ReadAllText(AppPaths.DocumentsArchive));
+    }
+
+    [Fact]
+    public async Task InTheBothShape_AHotelChange_IsToldOnce_ForTheTrip()
+    {
+        DisplaySignature.ApplyOutlook(new() { ["TripShape"] = "Both" });
+        var cfg = new Dictionary<string, string>();
+
+        await SyncAsync(Feed("Airport Hotel"), cfg);
+        var (_, second) = await SyncAsync(Feed("Downtown Hotel"), cfg);
+
+        Assert.Equal($"Hotel/transportation change: W5678 ({DateTime.Today.AddDays(10):MMMdd} 06:00)", Assert.Single(second!.Messages));
+    }
+
+    [Fact]
+    public async Task AnEmptyFeed_IsNotRecorded_SoTheNextGoodFeedReportsNoChange()
+    {
+        var cfg = new Dictionary<string, string>();
+
+        await SyncAsync(Feed("Airport Hotel"), cfg);
+        var (_, empty) = await SyncAsync("BEGIN:VCALENDAR\r\nVERSION:2.0\r\nEND:VCALENDAR\r\n", cfg);
+        var (_, next) = await SyncAsync(Feed("Airport Hotel"), cfg);
+
+        Assert.Null(empty);
+        Assert.False(next!.Changed);
     }
 
     [Fact]

@@ -20,9 +20,11 @@ internal static class TestHome
     internal static void Init()
     {
         Directory.CreateDirectory(Path.Combine(Root, "local"));
+        Directory.CreateDirectory(Path.Combine(Root, "Documents"));
         Environment.SetEnvironmentVariable("BELSALOR_HOME", Root);
         Environment.SetEnvironmentVariable("PORTALCAL_HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
+        Environment.SetEnvironmentVariable("HOME", Root);
         Logger.Echo = _ => { };
         CredentialProtection.SetPilotKey(RandomNumberGenerator.GetBytes(32));
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
