@@ -67,10 +67,12 @@ public class TripTests
     }
 
     [Fact]
-    public void AnAirportOutsideTheTable_FallsBackToTheFeedsOwnTime()
+    public void AStationInTheTable_IsWrittenAtItsOwnTimes_AndAnAirportOutsideIt_AtTheFeedsOwnTime()
     {
+        var buffalo = Read(preset: "FlightsOnly", feed: Feed().Replace("DEN", "BUF")).Single(e => e.IsTrip);
         var trip = Read(preset: "FlightsOnly", feed: Feed("Nov03 UA567 XQZ 0305 ORD 0640")).Single(e => e.IsTrip);
 
+        Assert.Equal("Mon Nov02  UA1234  ORD 07:15 - BUF 07:45\nTue Nov03  UA567  BUF 02:05 - ORD 06:40", FeedProvider.Current.Events.Body(buffalo));
         Assert.EndsWith("UA567  XQZ 03:05 - ORD 06:40", FeedProvider.Current.Events.Body(trip));
     }
 
