@@ -513,8 +513,8 @@ public partial class MainWindow : Window
             }
             else if (report.Level is StatusLevel.NeedsSetup or StatusLevel.NeverSynced or StatusLevel.UpToDate)
             {
-                // Never synced and up to date are in here too, so a setup that is not
-                // finished yet still gets its button. What is still needed is decided in one place,
+                // Never synced and up to date are in here too, so a setup that is not finished
+                // yet still gets its button. What is still needed is decided in one place,
                 // SetupState.
                 switch (SetupState.Needs(settings, credentialStored: VelranexFetcher.LoadCredentialDetailed().Item2 == VelranexFetcher.CredentialStatus.Ok))
                 {
