@@ -17,10 +17,7 @@ public static class WakeSchedule
 
     /// <summary>The hours a stored level names, or null for "Off" and anything not one of <see cref="Choices"/>.</summary>
     public static int? Hours(string? value)
-    {
-        var digits = Array.IndexOf(Choices, value) > 0 ? new string(value!.Where(char.IsDigit).ToArray()) : "";
-        return int.TryParse(digits, out var h) && h > 0 ? h : null;
-    }
+        => Array.IndexOf(Choices, value) > 0 ? int.Parse(new string(value!.Where(char.IsDigit).ToArray())) : null;
 
     /// <summary>The wake interval: the setting's hours, but never more often than the sync
     /// interval, since a wake between two passes would find nothing to do.</summary>

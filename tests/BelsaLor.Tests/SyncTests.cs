@@ -10,8 +10,6 @@ public class SyncTests
     public SyncTests()
     {
         TestHome.Clean();
-        // The trip shape is static: each test starts from the default, one event per trip.
-        DisplaySignature.ApplyOutlook(new());
         // Checked for updates a moment ago, so a sync asks the update site nothing.
         TestHome.File("update_check.json", $"{{\"LastSuccessUtc\":\"{DateTimeOffset.UtcNow:O}\",\"LastCheckOk\":true}}");
     }
