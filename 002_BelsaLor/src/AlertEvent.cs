@@ -52,7 +52,7 @@ public static class AlertEvent
         + "\n\nThis event was placed by " + Product.Current.Name + " and deletes itself as soon as syncing recovers. While the problem stands it will remind you once a day.";
 
     /// <summary>Remedy sentence, used alone in the toast and inside <see cref="Body"/>.</summary>
-    public static string Remedy(string kind) => kind == KindVelranexPassword ? VelranexPasswordRemedy : VelranexPasswordRemedy;
+    public static string Remedy(string kind) => kind == KindVelranexPassword ? VelranexPasswordRemedy : $"Open {Product.Current.Name} to see what needs attention.";
 
     /// <summary>
     /// The log line for a sync skipped because the stored password was rejected earlier.

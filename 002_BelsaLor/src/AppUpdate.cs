@@ -160,7 +160,7 @@ public static class AppUpdate
         }
 
         var record = new UpdateRecord(manifest!.Version, manifest.Url, manifest.Sha256, now, true,
-            prev?.NotifiedVersion, CleanNotes(manifest.Notes), manifest.GmailSend == true);
+            prev?.NotifiedVersion, CleanNotes(manifest.Notes), manifest.GmailSend == true, prev?.EmailedVersion);
         var status = Evaluate(record, RunningVersion());
 
         // Compared against the NotifiedVersion carried over from the previous record, so a repeat

@@ -189,7 +189,8 @@ public sealed class GoogleSync : IDisposable
             var cred = new UserCredential(flow, MailUser, stored);
             token = await cred.GetAccessTokenForRequestAsync(cancellationToken: ct);
         }
-        catch (Google.Apis.Auth.OAuth2.Responses.TokenResponseException)
+        catch (Google.Apis.Auth.OAuth2.Responses.TokenResponseException ex) when (
+            string.Equals(ex.Error?.Error, "invalid_grant", StringComparison.Ordinal))
         {
             return MailSend.Revoked; // refresh token revoked or invalid_grant
         }

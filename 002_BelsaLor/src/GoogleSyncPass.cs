@@ -717,7 +717,9 @@ public static class GoogleSyncPass
         try
         {
             using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(credPath), allowPrompt: false);
-            var gCalChosen = gs.GetValueOrDefault("GoogleCalendarId", "");
+            // The marker is deleted where it was written, which may not be the calendar chosen now.
+            var gCalChosen = gs.GetValueOrDefault("GoogleHeartbeatCal", "") is { Length: > 0 } hbCal
+                ? hbCal : gs.GetValueOrDefault("GoogleCalendarId", "");
             if (!string.IsNullOrWhiteSpace(gCalChosen)) google.UseCalendarId(gCalChosen);
             try { await google.DeleteHeartbeatAsync(hbId); } catch { }
             ClearHeartbeatKeys();

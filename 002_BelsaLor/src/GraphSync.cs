@@ -434,26 +434,33 @@ public sealed class GraphSync : IDisposable
     {
         try
         {
-            string url = "me/calendars/" + Uri.EscapeDataString(calendarId)
+            string? url = "me/calendars/" + Uri.EscapeDataString(calendarId)
                 + "/events?$select=lastModifiedDateTime&$top=999";
-            var resp = await _http.GetAsync(url, ct);
-            if (!resp.IsSuccessStatusCode)
-                return (0, null);
-
-            using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct));
             int count = 0;
             DateTime? latest = null;
-            foreach (var ev in doc.RootElement.GetProperty("value").EnumerateArray())
+            // A large calendar comes in pages; each page's nextLink is followed to the last.
+            while (url != null)
             {
-                count++;
-                if (ev.TryGetProperty("lastModifiedDateTime", out var modified)
-                    && DateTime.TryParse(modified.GetString(), null,
-                        DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var utc))
+                var resp = await _http.GetAsync(url, ct);
+                if (!resp.IsSuccessStatusCode)
+                    return (0, null);
+
+                using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct));
+                foreach (var ev in doc.RootElement.GetProperty("value").EnumerateArray())
                 {
-                    DateTime local = utc.ToLocalTime();
-                    if (latest == null || local > latest)
-                        latest = local;
+                    count++;
+                    if (ev.TryGetProperty("lastModifiedDateTime", out var modified)
+                        && DateTime.TryParse(modified.GetString(), null,
+                            DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var utc))
+                    {
+                        DateTime local = utc.ToLocalTime();
+                        if (latest == null || local > latest)
+                            latest = local;
+                    }
                 }
+                url = doc.RootElement.TryGetProperty("@odata.nextLink", out var next)
+                    ? next.GetString()!.Replace("https://graph.microsoft.com/v1.0/", "")
+                    : null;
             }
             return (count, latest);
         }

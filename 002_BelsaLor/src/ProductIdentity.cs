@@ -46,7 +46,8 @@ public sealed class GenericEventModel : EventModel
 
     /// <summary>The approximate-time rule. OFF: timed kept as written. ON: a start with no end
     /// that sits exactly on midnight becomes all day to the next midnight; a start and end on the
-    /// same day at least 23 hours apart is all day; everything else stays timed.</summary>
+    /// same day (or the end on the next midnight) at least 23 hours apart is all day to the next
+    /// midnight too; everything else stays timed.</summary>
     public override (bool AllDay, DateTime? End) ImpliedAllDay(DateTime? start,
         DateTime? end, bool hasEnd, bool startHasParams)
     {
@@ -58,11 +59,11 @@ public sealed class GenericEventModel : EventModel
         if (!hasEnd && start is { } only
             && only.Hour == 0 && only.Minute == 0 && only.Second == 0 && !startHasParams)
             return (true, only.Date.AddDays(1));
-        // Both ends must fall on the same date, so 00:00 to 23:00 qualifies but 22:00 to 21:00 the
-        // next day does not, even though it spans 23 hours.
-        if (start is { } s && end is { } en && s.Date == en.Date
+        // Both ends must fall on the same date, or the end on the next midnight, so 00:00 to 23:00
+        // qualifies but 22:00 to 21:00 the next day does not, even though it spans 23 hours.
+        if (start is { } s && end is { } en && (s.Date == en.Date || en == s.Date.AddDays(1))
             && (en - s).TotalHours >= 23)
-            return (true, end);  // the whole day covered = all day
+            return (true, s.Date.AddDays(1));  // the whole day covered = all day to midnight next
         return (false, end);
     }
 

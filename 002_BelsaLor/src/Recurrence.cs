@@ -310,8 +310,8 @@ public static class Recurrence
                 // 30 and -2 gives day 29.
                 int day = md > 0 ? md : dim + 1 + md; // -1 = last day
                 // Days this month lacks, such as the 31st in April, are skipped rather than rolled
-                // into the next month.
-                if (day is >= 1 and <= 31 && day <= dim)
+                // into the next month. A BYDAY beside it keeps only the days that fall on it.
+                if (day is >= 1 and <= 31 && day <= dim && WeekdayOk(r, first, dim, first.AddDays(day - 1)))
                     yield return first.AddDays(day - 1);
             }
             yield break;
@@ -331,6 +331,16 @@ public static class Recurrence
     private static IEnumerable<DateTime> Yearly(Rule r, DateTime start, int period)
     {
         int year = start.Year + period * r.Interval;
+        // A weekday part with no month or day part searches the whole year, and its ordinal
+        // counts within the year (20MO is the year's 20th Monday).
+        if (r.ByDay.Count > 0 && r.ByMonth.Count == 0 && r.ByMonthDay.Count == 0)
+        {
+            var jan1 = new DateTime(year, 1, 1, start.Hour, start.Minute, start.Second);
+            foreach (var (ordinal, dow) in r.ByDay)
+                foreach (var d in NthWeekdays(jan1, DateTime.IsLeapYear(year) ? 366 : 365, ordinal, dow))
+                    yield return d;
+            yield break;
+        }
         var months = r.ByMonth.Count > 0 ? r.ByMonth : new[] { start.Month };
         foreach (var m in months)
         {
@@ -343,7 +353,8 @@ public static class Recurrence
                 foreach (var md in r.ByMonthDay)
                 {
                     int day = md > 0 ? md : dim + 1 + md;
-                    if (day is >= 1 and <= 31 && day <= dim) yield return first.AddDays(day - 1);
+                    if (day is >= 1 and <= 31 && day <= dim && WeekdayOk(r, first, dim, first.AddDays(day - 1)))
+                        yield return first.AddDays(day - 1);
                 }
             }
             else if (r.ByDay.Count > 0)
@@ -362,6 +373,11 @@ public static class Recurrence
         int dim = DateTime.DaysInMonth(d.Year, d.Month);
         return r.ByMonthDay.Any(md => (md > 0 ? md : dim + 1 + md) == d.Day);
     }
+
+    /// <summary>Is a BYMONTHDAY day allowed by BYDAY? Beside BYMONTHDAY, BYDAY limits
+    /// (RFC 5545 §3.3.10): the day must be one the BYDAY entries pick in its month.</summary>
+    private static bool WeekdayOk(Rule r, DateTime first, int dim, DateTime d)
+        => r.ByDay.Count == 0 || r.ByDay.Any(b => NthWeekdays(first, dim, b.Position, b.Day).Contains(d));
 
     private static IEnumerable<DateTime> NthWeekdays(DateTime first, int dim, int ordinal, DayOfWeek dow)
     {

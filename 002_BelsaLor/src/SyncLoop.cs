@@ -248,6 +248,7 @@ public sealed class SyncLoop : IAsyncDisposable
 			_pump = null;
 		}
 		_cts.Dispose();
-		_gate.Dispose();
+		// A pass that outlived the wait still holds the gate and releases it in its finally.
+		if (await _gate.WaitAsync(0).ConfigureAwait(false)) _gate.Dispose();
 	}
 }

@@ -282,9 +282,9 @@ public static class VelranexFetcher
             if (retry)
             {
                 var refusal = result;
-                // This request only fills the cookie jar. Its body goes to NUL and its result is
-                // ignored, so it is never stamped or counted. It gets its own 60-second cap.
-                await RunCurlAsync($"--silent --output NUL{opts.CurlProtocolFlags()} --max-time 60 " +
+                // This request only fills the cookie jar. Its body goes to the null device and its
+                // result is ignored, so it is never stamped or counted. It gets its own 60-second cap.
+                await RunCurlAsync($"--silent --output {(OperatingSystem.IsWindows() ? "NUL" : "/dev/null")}{opts.CurlProtocolFlags()} --max-time 60 " +
                                    $"--cookie-jar \"{cookies}\" --config -", ct,
                     stdin: $"url = \"{CfgEscape(cred.Url)}\"",
                     killAfter: WatchdogFor(60));
@@ -619,6 +619,8 @@ public static class VelranexFetcher
             await Task.WhenAny(finished, Task.Delay(limit, ct)) != finished)
         {
             try { p.Kill(entireProcessTree: true); } catch { }
+            // A cancelled caller ends the delay too; that is a cancellation, not a timeout.
+            ct.ThrowIfCancellationRequested();
             Logger.Log($"curl was still running {limit.TotalSeconds:0} seconds after it started, past its own time limit, " +
                        "and was stopped. Treated as a network timeout; the next pass retries.");
             return (CurlTimedOut, "", "stopped by the watchdog: curl outlived its own --max-time");

@@ -47,4 +47,33 @@ public class PortalCalTests
         Assert.Equal("Saves a copy of what the feed's server sent, each time your schedule changes.",
             Shown(SettingsSchema.Find("Snapshots").Note!).Split(" These")[0]);
     }
+
+    /// <summary>A generic feed read as a sync reads it, under the default settings.</summary>
+    static List<CalEvent> Read(string events)
+    {
+        DisplaySignature.ApplyOutlook(new());
+        return IcsParser.Parse("BEGIN:VCALENDAR\r\nVERSION:2.0\r\n" + events + "END:VCALENDAR\r\n", new DateTime(2026, 2, 1));
+    }
+
+    [Fact]
+    public void AnEventFromMidnightThroughItsDay_IsWrittenAllDay_ToTheNextMidnight()
+    {
+        var events = Read(
+            "BEGIN:VEVENT\r\nUID:a\r\nSUMMARY:Off\r\nDTSTART:20260302T000000\r\nDTEND:20260302T230000\r\nEND:VEVENT\r\n" +
+            "BEGIN:VEVENT\r\nUID:b\r\nSUMMARY:Off\r\nDTSTART:20260303T000000\r\nDTEND:20260304T000000\r\nEND:VEVENT\r\n" +
+            "BEGIN:VEVENT\r\nUID:c\r\nSUMMARY:Late\r\nDTSTART:20260303T220000\r\nDTEND:20260304T210000\r\nEND:VEVENT\r\n");
+
+        Assert.Equal(new[] { (true, new DateTime(2026, 3, 3)), (true, new DateTime(2026, 3, 4)), (false, new DateTime(2026, 3, 4, 21, 0, 0)) },
+            events.Select(e => (e.AllDay, e.End!.Value)));
+    }
+
+    [Fact]
+    public void AMonthlyRuleWithAWeekdayAndADayOfTheMonth_RepeatsOnlyWhereBothFall()
+    {
+        var events = Read("BEGIN:VEVENT\r\nUID:f13\r\nSUMMARY:Friday the 13th\r\nDTSTART:20260213T090000\r\n" +
+            "DTEND:20260213T100000\r\nRRULE:FREQ=MONTHLY;BYDAY=FR;BYMONTHDAY=13\r\nEND:VEVENT\r\n");
+
+        Assert.Equal(new[] { new DateTime(2026, 2, 13, 9, 0, 0), new DateTime(2026, 3, 13, 9, 0, 0), new DateTime(2026, 11, 13, 9, 0, 0) },
+            events.Select(e => e.Start!.Value));
+    }
 }
