@@ -35,6 +35,9 @@ public partial class CalendarPickerWindow {
     /// </summary>
     public bool Chose { get; private set; }
 
+    /// <summary>True while a create (and its restore) runs, so editing the name cannot re-enable Create.</summary>
+    private bool _creating;
+
     /// <summary>
     /// Status text decides its own colour, so any later assignment to Status.Text shows up styled
     /// with no extra step at the place that sets it.
@@ -43,8 +46,8 @@ public partial class CalendarPickerWindow {
         InitializeComponent();
         Ui.Apply(this);
 
-        DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock))
-                                    .AddValueChanged(Status, (_,
+        var statusText = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
+        EventHandler paintStatus = (_,
                                                               _) => {
                                                                   // Busy wording appears in green and fully opaque.
                                                                   // Any other wording drops back to the inherited
@@ -67,8 +70,10 @@ public partial class CalendarPickerWindow {
 
                                                                       Status.Opacity = 0.7;
                                                                   }
-                                                              }
-                                    );
+                                                              };
+        statusText.AddValueChanged(Status, paintStatus);
+        // The descriptor holds its handlers for good, so this one goes when the window closes.
+        Closed += (_, _) => statusText.RemoveValueChanged(Status, paintStatus);
 
         // The archive is read once here to decide whether the scope choice is offered.
         // Create_Click reads the archive again when it restores.
@@ -84,7 +89,7 @@ public partial class CalendarPickerWindow {
         }
 
         NewName.TextChanged += (_,
-                                _) => { CreateButton.IsEnabled = NewName.Text.Trim().Length > 0; };
+                                _) => { CreateButton.IsEnabled = !_creating && NewName.Text.Trim().Length > 0; };
 
         CalendarList.SelectionChanged += (_,
                                           _) => {
@@ -168,6 +173,7 @@ public partial class CalendarPickerWindow {
 
         CreateButton.IsEnabled = false;
         Status.Text            = $"Creating '{name}'...";
+        _creating              = true;
 
         try {
             var clientId = AppConfig.ClientId;
@@ -257,10 +263,14 @@ public partial class CalendarPickerWindow {
             await CommitAsync(id, name);
         } catch (Exception ex) {
             // Any failure from sign-in, listing, creating or restoring lands here and turns Create
-            // back on. Use stays as it was.
+            // back on, and Use too while a calendar is selected.
             Status.Text = AuthProblem.For(ex, "Could not create it: ");
 
             CreateButton.IsEnabled = true;
+
+            UseButton.IsEnabled = CalendarList.SelectedItem is Choice;
+        } finally {
+            _creating = false;
         }
     }
 

@@ -78,7 +78,7 @@ public partial class GoogleCalendarWindow : Window
             EverythingNote.Text = _offer.Note;
         }
 
-        NewName.TextChanged += (_, _) => CreateButton.IsEnabled = NewName.Text.Trim().Length > 0;
+        NewName.TextChanged += (_, _) => CreateButton.IsEnabled = !_working && NewName.Text.Trim().Length > 0;
 
         KnownTitle.Text = "Calendars " + Product.Current.Name + " made before";
         KnownNote.Text = Product.Current.Name + " remembers the Google calendars it created. Use switches back to one of them; Forget only " +

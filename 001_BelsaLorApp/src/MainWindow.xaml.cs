@@ -553,7 +553,8 @@ public partial class MainWindow : Window
 
             // A note still inside its time keeps the stronger look; anything else
             // settles back to the plain status wording.
-            var held = _note is not null && DateTime.Now < _noteUntil && report.Level is not StatusLevel.Problem;
+            var held = _note is not null && DateTime.Now < _noteUntil
+                       && report.Level is not (StatusLevel.Problem or StatusLevel.NeedsLicence);
             Detail.FontWeight = held ? FontWeights.Bold : FontWeights.Normal;
             if (held)
             {

@@ -1643,7 +1643,8 @@ public partial class SettingsWindow : Window
             if (suppress) return;
             // TurnOff reports whether settings.json was written; the footer goes red when it was
             // not.
-            SayFooter(ChangeEmail.TurnOff() ? "Saved  ·  email off" : "NOT saved - settings.json could not be written.", false);
+            var saved = ChangeEmail.TurnOff();
+            SayFooter(saved ? "Saved  ·  email off" : "NOT saved - settings.json could not be written.", !saved);
             PaintEmailStatus();
             ApplyRowVisibility();
         };

@@ -43,20 +43,23 @@ static class Ui
                     break;
 
                 // Checked before ContentControl because HeaderedContentControl derives from it;
-                // only a string header is translated.
-                case HeaderedContentControl { Header: string hs } hcc:
+                // only a constant string header is translated.
+                case HeaderedContentControl { Header: string hs } hcc
+                    when !BindingOperations.IsDataBound(hcc, HeaderedContentControl.HeaderProperty):
                     hcc.Header = T(hs);
                     break;
 
-                // Only string content is replaced; element content is reached by the recursive
-                // walk instead.
-                case ContentControl { Content: string cs } cc:
+                // Only constant string content is replaced; element content is reached by the
+                // recursive walk instead, and bound content stays bound.
+                case ContentControl { Content: string cs } cc
+                    when !BindingOperations.IsDataBound(cc, ContentControl.ContentProperty):
                     cc.Content = T(cs);
                     break;
             }
 
             // Tooltips are handled apart from the switch so any element kind gets them translated.
-            if (d is FrameworkElement { ToolTip: string tip } fe)
+            if (d is FrameworkElement { ToolTip: string tip } fe
+                && !BindingOperations.IsDataBound(fe, FrameworkElement.ToolTipProperty))
             {
                 fe.ToolTip = T(tip);
             }

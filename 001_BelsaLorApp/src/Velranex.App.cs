@@ -41,6 +41,7 @@ public class App : Application
     private SingleInstance? _instance;
     private System.Threading.Timer? _wakeRelease;
     private System.Threading.Timer? _wakeRetry;
+    private readonly object _wakeGate = new();
     private DateTime? _wakeLogged;   // last time the arm line was written
     private string? _wakeWarned;     // the warning in force, or null = honouring
 
@@ -423,32 +424,36 @@ public class App : Application
 
         // Only a pass that ends while the PC is held decides the hold; a failure on either
         // calendar counts as a failed pass.
-        if (wake.Holding)
+        // Under the gate ReleaseWakeHold takes, so no retry timer is set after the hold ended.
+        lock (_wakeGate)
         {
-            if (result.Outlook == SyncResult.Failed || result.Google == SyncResult.Failed)
+            if (wake.Holding)
             {
-                Logger.Log("Wake: the pass failed while the PC was held awake - retrying in 45 s.");
-                // One retry timer at a time; a second failure restarts the 45 s wait instead of
-                // adding another.
-                _wakeRetry?.Dispose();
-                _wakeRetry = new System.Threading.Timer(_ =>
+                if (result.Outlook == SyncResult.Failed || result.Google == SyncResult.Failed)
                 {
-                    try
+                    Logger.Log("Wake: the pass failed while the PC was held awake - retrying in 45 s.");
+                    // One retry timer at a time; a second failure restarts the 45 s wait instead of
+                    // adding another.
+                    _wakeRetry?.Dispose();
+                    _wakeRetry = new System.Threading.Timer(_ =>
                     {
-                        if (SyncLoop.NetworkUp())
-                            Loop?.RunNowAsync();
-                        else
+                        try
                         {
-                            Logger.Log("Wake: no network yet - retrying in 45 s.");
-                            // The same timer is rescheduled, so ReleaseWakeHold disposing it also
-                            // stops the retry chain.
-                            _wakeRetry?.Change(TimeSpan.FromSeconds(45), Timeout.InfiniteTimeSpan);
+                            if (SyncLoop.NetworkUp())
+                                Loop?.RunNowAsync();
+                            else
+                            {
+                                Logger.Log("Wake: no network yet - retrying in 45 s.");
+                                // The same timer is rescheduled, so ReleaseWakeHold disposing it also
+                                // stops the retry chain.
+                                _wakeRetry?.Change(TimeSpan.FromSeconds(45), Timeout.InfiniteTimeSpan);
+                            }
                         }
-                    }
-                    catch { /* the hold's own deadline still ends it */ }
-                }, null, TimeSpan.FromSeconds(45), Timeout.InfiniteTimeSpan);
+                        catch { /* the hold's own deadline still ends it */ }
+                    }, null, TimeSpan.FromSeconds(45), Timeout.InfiniteTimeSpan);
+                }
+                else ReleaseWakeHold("sync pass completed");
             }
-            else ReleaseWakeHold("sync pass completed");
         }
         // Re-armed after every pass, held or not, so the next wake always follows the latest
         // completion.
@@ -464,10 +469,13 @@ public class App : Application
         if (wake is null) return;
         // The timers are disposed before the Holding check so a stray deadline or retry cannot
         // outlive a hold that already ended.
-        _wakeRelease?.Dispose(); _wakeRelease = null;
-        _wakeRetry?.Dispose(); _wakeRetry = null;
-        if (!wake.Holding) return;
-        wake.Release();
+        lock (_wakeGate)
+        {
+            _wakeRelease?.Dispose(); _wakeRelease = null;
+            _wakeRetry?.Dispose(); _wakeRetry = null;
+            if (!wake.Holding) return;
+            wake.Release();
+        }
         Logger.Log("Wake hold released (" + why + "); the PC may sleep again.");
     }
 
