@@ -303,7 +303,8 @@ public static class VelranexFetcher
             }
             return result;
         }
-        catch (Exception ex)
+        // A cancelled caller gets its cancellation, not a failed attempt handed to the client below.
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return new FetchResult(FetchStatus.NetworkError, null, "curl attempt failed: " + Describe(ex), false);
         }
