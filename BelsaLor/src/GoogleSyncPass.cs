@@ -205,7 +205,6 @@ public static class GoogleSyncPass
             // -> "Show in Calendar" toggles filtered every one of them away.
             Logger.Log(FeedGuard.FilteredToNothingLine(gSrc.Unfiltered ?? 0));
 
-        // FEED-FINGERPRINTING:
         // Compute the hash of the feed we just got, and ask whether
         // the displayed properties say a full rewrite is needed. The
         // heartbeat and the problem marker are considered before the skip
@@ -255,7 +254,6 @@ public static class GoogleSyncPass
         // shown the earlier problem is gone, even if a write fails later.
         await ClearAlertAsync(google, gs);
 
-        // FEED-FINGERPRINTING - display-signature axis:
         // Some configuration changes alter bytes in the written event though leave the
         // source feed unchanged -- the reminder, Show As, the codes-all-day toggle, the
         // midnight-all-day toggle, the trips-only split and the trip shape. When the
@@ -433,7 +431,7 @@ public static class GoogleSyncPass
             return SyncResult.Failed;
         }
 
-        // PAST-GUARD: events that dropped out of the feed because they are in
+        // Events that dropped out of the feed because they are in
         // the past are kept as history rather than deleted.
         var gCutoff  = FeedClock.Now.Date.AddDays(-7);
 
@@ -486,7 +484,7 @@ public static class GoogleSyncPass
             Fail("The feed arrived cut short - removals are held until a complete one arrives.");
             return SyncResult.Failed;
         }
-        // FEED-FINGERPRINTING: record the display signature only after the full rewrite
+        // Record the display signature only after the full rewrite
         // landed (so a crash mid-pass re-attempts next time), and record the
         // feed hash on EVERY successful pass so an identical feed the next day
         // is a no-op.

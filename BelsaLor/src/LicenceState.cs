@@ -6,7 +6,7 @@ namespace BelsaLor;
 /// </summary>
 public enum LicenceState
 {
-    /// <summary>Local mode โ€” no server configured, nothing licensed. Syncs still
+    /// <summary>Local mode — no server configured, nothing licensed. Syncs still
     /// run (VELRANEX),
     /// but the tray shows a "no licence" notice.</summary>
     NotConfigured,

@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace BelsaLor;
 
-/// <summary>The outcome of one mail send ([docs/design.md](docs/design.md) ยง6.1).</summary>
+/// <summary>The outcome of one mail send.</summary>
 public enum MailSend
 {
     /// <summary>Accepted by the provider's Graph API.</summary>
@@ -14,9 +14,9 @@ public enum MailSend
     /// </summary>
     Transient,
 
-    /// <summary>No Edit access is not going to fix itself โ€” stop, and say why.</summary>
+    /// <summary>No Edit access is not going to fix itself — stop, and say why.</summary>
     Revoked,
 
-    /// <summary>No Exchange mailbox โ€” a bookkeeping telemetry account.</summary>
+    /// <summary>No Exchange mailbox — a bookkeeping telemetry account.</summary>
     NoMailbox,
 }

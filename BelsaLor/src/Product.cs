@@ -2,7 +2,7 @@ namespace BelsaLor;
 
 /// <summary>
 /// Everything the engine says that is specifically BelsaLor rather than
-/// calendar syncing in general (D9).
+/// calendar syncing in general.
 ///
 /// PortalCal is a second, functionally identical product with its own
 /// identity at every user-visible surface. So the engine, the changelog
@@ -76,15 +76,14 @@ public abstract class Product
 
     /// <summary>
     /// The Microsoft identity (Entra) application this product signs the user
-    /// in as - for the Outlook/Microsoft 365 connection (D10, D11, D21).
+    /// in as - for the Outlook/Microsoft 365 connection.
     /// Reading and writing the user's own mailbox with it is the whole
     /// product; it is not used to read anyone else's.
     ///
     /// Different per product, and that is the point of this being here. It was
     /// one shared constant, which meant the two apps signed in as the SAME
     /// app - so the consent prompt named BelsaLor to every PortalCal user too.
-    /// Giving PortalCal its own registration is what gives it its own prompt,
-    /// which is the whole of D30.
+    /// Giving PortalCal its own registration is what gives it its own prompt.
     /// </summary>
     public abstract string EntraClientId { get; }
 
@@ -99,7 +98,7 @@ public abstract class Product
     public abstract string TrayIconPrefix { get; }
 
     /// <summary>
-    /// Fetched to decide whether there is an update (D8, D23).
+    /// Fetched to decide whether there is an update.
     ///
     /// Derived from <see cref="Site"/> rather than declared separately: the
     /// manifest and the installer always live in the same folder, so deriving

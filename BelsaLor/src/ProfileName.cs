@@ -13,8 +13,8 @@ namespace BelsaLor;
 /// summary grey after the calendar name on the Day view, so
 /// "United 2195 - PHF-ANC Work", with "Work" being the profile, reads as
 /// though Work is something United Airlines run. A colour cannot tell them
-/// apart and the person running several calendars is one of the markets in
-/// the 30 August discussion. Lower Camel Case - "West2End", "NortheastEast"
+/// apart and the person running several calendars is one of the markets.
+/// Lower Camel Case - "West2End", "NortheastEast"
 /// - was considered, and would read best, at the price of telling the user
 /// they could not type the name they were shown.
 /// </summary>

@@ -12,29 +12,25 @@ public enum StatusLevel
     /// <summary>A provider has synced recently.</summary>
     Healthy,
 
-    /// <summary>...but not recently enough โ€” probably sleeping, offline, or its task
-    /// has stopped firing
-    /// ([docs/design.md](docs/design.md) ยง6.6.3).</summary>
+    /// <summary>...but not recently enough — probably sleeping, offline, or its task
+    /// has stopped firing.</summary>
     Stale,
 
     /// <summary>A provider has stopped syncing. Nothing reruns it until its task fires again or
-    /// sign-in repeats
-    /// ([docs/design.md](docs/design.md) ยง6.6 rule 6). Decided from
+    /// sign-in repeats. Decided from
     /// <c>PauseState.json</c>, so it survives the app being stopped.</summary>
     Stopped,
 
     NeverSynced,
 
-    /// <summary>The user turned sync off โ€” nothing is failing and no alarm is wanted
-    /// ([docs/design.md](docs/design.md) ยง6.6).</summary>
+    /// <summary>The user turned sync off — nothing is failing and no alarm is wanted.</summary>
     Off,
 
-    /// <summary>No MasterCal provider is selected, which is by design, not an error
-    /// ([docs/design.md](docs/design.md) ยง6.4.2).</summary>
+    /// <summary>No MasterCal provider is selected, which is by design, not an error.</summary>
     NoProviderChosen,
 
-    /// <summary>In Local mode MasterCal sends nothing to any server
-    /// ([docs/design.md](docs/design.md) ยง6.11). The VELRANEX provider still
+    /// <summary>In Local mode MasterCal sends nothing to any server.
+    /// The VELRANEX provider still
     /// syncs; this only clears the
     /// source row.</summary>
     Unlicensed,

@@ -1,9 +1,8 @@
 namespace BelsaLor;
 
-/// <summary>Subscription state, the client's mirror of the server's
-/// ([docs/design.md](docs/design.md) ยง6.2). Trial and Active drive the operating
-/// machinery; <see cref="Expired"/> winds it down
-/// ([ยง6.16A](docs/design.md#616a-subscription-states-wind-down-and-expiry)).</summary>
+/// <summary>Subscription state, the client's mirror of the server's.
+/// Trial and Active drive the operating
+/// machinery; <see cref="Expired"/> winds it down.</summary>
 public enum SubscriptionState
 {
     /// <summary>

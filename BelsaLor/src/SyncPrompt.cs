@@ -1,7 +1,7 @@
 namespace BelsaLor;
 
 /// <summary>
-/// Something to tell the person ([ยง5.4.1a]), distinct from a diagnostic the
+/// Something to tell the person, distinct from a diagnostic the
 /// status file carries.
 /// </summary>
 public enum SyncPrompt
@@ -16,7 +16,7 @@ public enum SyncPrompt
     GoogleCalendar,
 
     /// <summary>Both providers were stopped, their sign-in tasks fired, and nothing
-    /// ran โ€” a sync-stop: the tray's Turn off sync menu, the service's
+    /// ran — a sync-stop: the tray's Turn off sync menu, the service's
     /// shutdown, or the server-unreachable wind-down.</summary>
     NothingRan,
     Providers,

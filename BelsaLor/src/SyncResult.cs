@@ -9,25 +9,22 @@ public enum SyncResult
     Ok,
     Failed,
 
-    /// <summary>The designated calendar is gone. NOT a credential problem โ€” see
-    /// <c>FindCalendar</c>: that case once showed a green row that hid this entirely
-    /// ([docs/design.md](docs/design.md) ยง6.6.7).</summary>
+    /// <summary>The designated calendar is gone. NOT a credential problem — see
+    /// <c>FindCalendar</c>: that case once showed a green row that hid this entirely.</summary>
     NoCalendar,
 
     Busy,
 
     /// <summary>There is no credential to use. Nothing having happened is also not a
-    /// credential problem โ€” it stays out of the health window
-    /// ([docs/design.md](docs/design.md) ยง6.6.7).</summary>
+    /// credential problem — it stays out of the health window.</summary>
     NoCredential,
 
     NeedsSignIn,
 
-    /// <summary>Sync is turned off. Treated as "nothing ran" everywhere โ€”
+    /// <summary>Sync is turned off. Treated as "nothing ran" everywhere —
     /// the row goes grey, the recency clock is not advanced, and no prompt
-    /// follows a switch the person flipped themselves ([docs/design.md](docs/design.md)
-    /// ยง6.16A). Found on the 2026-08-23 Parallels pass: turning sync off left every
-    /// provider displaying "Synced" because this case did not exist.</summary>
+    /// follows a switch the person flipped themselves. Without it, turning sync off left every
+    /// provider displaying "Synced".</summary>
     Disabled,
 
     // The names the rebuild window uses for the same results.

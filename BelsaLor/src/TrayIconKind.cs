@@ -1,6 +1,6 @@
 namespace BelsaLor;
 
-/// <summary>The four tray glyphs ([docs/design.md](docs/design.md) ยง12.9).</summary>
+/// <summary>The four tray glyphs.</summary>
 public enum TrayIconKind
 {
     /// <summary>

@@ -9,7 +9,7 @@ public enum UpdateState
 
     /// <summary>Newest available is the same as or older than what is running. Also
     /// the state when no update feed provider is selected -- there is nothing to
-    /// check, so nothing warrants a notice (docs/design.md ยง6.10).</summary>
+    /// check, so nothing warrants a notice.</summary>
     UpToDate,
 
     /// <summary>A feed was read, it was signed, and it offers something newer.</summary>

@@ -426,7 +426,7 @@ public static class VelranexFetcher
         try { if (File.Exists(path)) File.Delete(path); } catch { }
     }
 
-    // ---- silence backoff (the missing-feed finding) ---------------------------------------
+    // ---- silence backoff -------------------------------------------------------------------
 
     // A network failure with no HTTP answer at all.
     public static bool IsQuiet(FetchResult r) =>
