@@ -384,7 +384,7 @@ public sealed class GoogleSync : IDisposable
 
     /// <summary>Every event this app put on the calendar, keyed by provider uid =>
     /// (Google event id, stored change hash, start date).</summary>
-    public async Task<Dictionary<string, (string googleId, string hash, DateTime? start)>> GetOwnedEventsAsync(CancellationToken ct = default)
+    public async Task<Dictionary<string, (string Id, string Hash, DateTime? Start)>> GetOwnedEventsAsync(CancellationToken ct = default)
     {
         var map = new Dictionary<string, (string, string, DateTime?)>();
         string? pageToken = null;

@@ -320,8 +320,8 @@ public static class GoogleSyncPass
         }
 
         // One read of every event this app owns, with its stored hash and
-        // stamp, so the comparison below is local.
-        Dictionary<string, (string Id, string Hash, DateTime? Stamp)> gOwned;
+        // start date, so the comparison below is local.
+        Dictionary<string, (string Id, string Hash, DateTime? Start)> gOwned;
         try
         {
             gOwned = await google.GetOwnedEventsAsync();
@@ -446,10 +446,10 @@ public static class GoogleSyncPass
         // Only events this app owns and the feed no longer carries reach the checks below. Their
         // order matters: history is kept first, then a held pass keeps everything, then unreadable
         // records are protected, and only what is left is deleted.
-        foreach (var (uid, (eid, _, stamp)) in gOwned)
+        foreach (var (uid, (eid, _, start)) in gOwned)
         {
             if (gCurByUid.ContainsKey(uid)) continue;
-            if (HistoryGuard.KeepAsHistory(stamp, uid, gCutoff))
+            if (HistoryGuard.KeepAsHistory(start, uid, gCutoff))
             { gKeptPast++; continue; }
             if (gHold)
             { gHeld++; continue; }

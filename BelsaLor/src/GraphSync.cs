@@ -107,7 +107,7 @@ public sealed class GraphSync : IDisposable
     /// Yields (uid, event id, start date, product tag) for every event on the page that
     /// carries our UID extension.
     /// </summary>
-    internal static IEnumerable<(string, string, DateTime?, string)> TaggedEventsOf(JsonElement page)
+    internal static IEnumerable<(string Uid, string Id, DateTime? Start, string Product)> TaggedEventsOf(JsonElement page)
     {
         if (!page.TryGetProperty("value", out var events))
             yield break;
@@ -524,18 +524,18 @@ public sealed class GraphSync : IDisposable
             return (null, false);
 
         var matches = (await ListCalendarsAsync(ct)).FindAll(
-            c => string.Equals(c.Item2, name, StringComparison.OrdinalIgnoreCase));
+            c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
         if (matches.Count == 0)
             return (null, false);
         if (matches.Count == 1)
-            return (matches[0].Item1, false);
+            return (matches[0].Id, false);
 
         // Only reached with two or more name matches; each one costs an extra Graph request.
         var owned = new List<string>();
         foreach (var match in matches)
         {
-            if (await IsOwnedCalendarAsync(match.Item1, ct))
-                owned.Add(match.Item1);
+            if (await IsOwnedCalendarAsync(match.Id, ct))
+                owned.Add(match.Id);
         }
         // Zero or two-plus owned matches both give (null, true): the name alone cannot pick one,
         // and guessing would sync into the wrong calendar.
@@ -583,10 +583,10 @@ public sealed class GraphSync : IDisposable
     /// their Graph id and start date. Events of other products and untagged events whose
     /// UID is not known are counted and logged, never returned.
     /// </summary>
-    public async Task<Dictionary<string, (string, DateTime?)>> GetOwnedEventsAsync(
+    public async Task<Dictionary<string, (string Id, DateTime? Start)>> GetOwnedEventsAsync(
         Func<string, bool> known = null, CancellationToken ct = default)
     {
-        var map = new Dictionary<string, (string, DateTime?)>();
+        var map = new Dictionary<string, (string Id, DateTime? Start)>();
         string ours = Product.Current.Name;
         // With no known-UID check supplied, every untagged event with a UID is treated as ours.
         Func<string, bool> isKnown = known ?? (_ => true);

@@ -457,7 +457,7 @@ public static class Recurrence
                 if (until is null) return null;
             }
 
-            var byDay = new List<(int, DayOfWeek)>();
+            var byDay = new List<(int Position, DayOfWeek Day)>();
             if (parts.TryGetValue("BYDAY", out var bds))
             {
                 foreach (var p in bds.Split(',', StringSplitOptions.RemoveEmptyEntries))
@@ -492,7 +492,7 @@ public static class Recurrence
 
             // BYDAY with an ordinal is meaningful for MONTHLY/YEARLY; elsewhere the
             // rule is refused.
-            if (byDay.Any(b => b.Item1 != 0) && freq is "DAILY" or "WEEKLY") return null;
+            if (byDay.Any(b => b.Position != 0) && freq is "DAILY" or "WEEKLY") return null;
 
             return new Rule(freq, interval, count, until, byDay, byMonthDay, byMonth, wkst);
         }

@@ -145,7 +145,7 @@ public static partial class SyncPass
                     {
                         if (forceAll || stored.GetValueOrDefault(e.Uid) != ChangeDetector.EventHash(e))
                         {
-                            await Transient.RunAsync(() => graph.UpdateAsync(have.Item1, e), "update " + e.Uid);
+                            await Transient.RunAsync(() => graph.UpdateAsync(have.Id, e), "update " + e.Uid);
                             updated++;
                         }
                     }
