@@ -1,7 +1,7 @@
 namespace BelsaLor;
 
 /// <summary>
-/// Turns a Google/OAuth failure into a sentence that tells the teacher what to do about it, instead
+/// Turns a Google/OAuth failure into a sentence that tells the user what to do about it, instead
 /// of the raw HTTP response Google returns.
 /// </summary>
 public static class AuthProblem

@@ -107,7 +107,7 @@ public static class ChangeDetector
         var msgs = new List<string>();
         var cats = new List<ChangeCategory>();
         // tagged with its category for the summary's per-category breakdown rows
-        void Em(string text, ChangeCategory cat)
+        void Emit(string text, ChangeCategory cat)
         {
             msgs.Add(text);
             cats.Add(cat);
@@ -240,43 +240,43 @@ public static class ChangeDetector
             if (relettered.Count + newCodes.Count + remCodes.Count + changedTrips.Count + newNonTrip.Count + remNonTrip.Count + hotelChanges.Count >= bulkThreshold)
             {
                 if (relettered.Count > 0)
-                    Em($"{relettered.Count} new trip version{S(relettered.Count)} ({RangeLabel(relettered.Select(SortKeyOf))})", ChangeCategory.Trip);
+                    Emit($"{relettered.Count} new trip version{Plural(relettered.Count)} ({RangeLabel(relettered.Select(SortKeyOf))})", ChangeCategory.Trip);
                 if (newCodes.Count > 0)
-                    Em($"{newCodes.Count} trip{S(newCodes.Count)} added ({RangeLabel(newCodes.Select(SortKeyOf))})", ChangeCategory.Trip);
+                    Emit($"{newCodes.Count} trip{Plural(newCodes.Count)} added ({RangeLabel(newCodes.Select(SortKeyOf))})", ChangeCategory.Trip);
                 if (remCodes.Count > 0)
-                    Em($"{remCodes.Count} trip{S(remCodes.Count)} removed ({RangeLabel(remCodes.Select(e => e.SortKey))})", ChangeCategory.Trip);
+                    Emit($"{remCodes.Count} trip{Plural(remCodes.Count)} removed ({RangeLabel(remCodes.Select(e => e.SortKey))})", ChangeCategory.Trip);
                 if (changedTrips.Count > 0)
-                    Em($"{changedTrips.Count} trip change{S(changedTrips.Count)} ({RangeLabel(changedTrips.Select(SortKeyOf))})", ChangeCategory.Trip);
+                    Emit($"{changedTrips.Count} trip change{Plural(changedTrips.Count)} ({RangeLabel(changedTrips.Select(SortKeyOf))})", ChangeCategory.Trip);
                 if (newNonTrip.Count > 0)
-                    Em($"{newNonTrip.Count} schedule code{S(newNonTrip.Count)} added ({RangeLabel(newNonTrip.Select(SortKeyOf))})", ChangeCategory.Code);
+                    Emit($"{newNonTrip.Count} schedule code{Plural(newNonTrip.Count)} added ({RangeLabel(newNonTrip.Select(SortKeyOf))})", ChangeCategory.Code);
                 if (remNonTrip.Count > 0)
-                    Em($"{remNonTrip.Count} schedule code{S(remNonTrip.Count)} removed ({RangeLabel(remNonTrip.Select(e => e.SortKey))})", ChangeCategory.Code);
+                    Emit($"{remNonTrip.Count} schedule code{Plural(remNonTrip.Count)} removed ({RangeLabel(remNonTrip.Select(e => e.SortKey))})", ChangeCategory.Code);
                 if (hotelChanges.Count > 0)
-                    Em($"{hotelChanges.Count} hotel or transport change{S(hotelChanges.Count)} ({RangeLabel(hotelChanges.Select(SortKeyOf))})", ChangeCategory.Hotel);
+                    Emit($"{hotelChanges.Count} hotel or transport change{Plural(hotelChanges.Count)} ({RangeLabel(hotelChanges.Select(SortKeyOf))})", ChangeCategory.Hotel);
             }
             else
             {
                 foreach (var t in relettered)
-                    Em($"New trip version: {t.Code} ({t.StartLabel})", ChangeCategory.Trip);
+                    Emit($"New trip version: {t.Code} ({t.StartLabel})", ChangeCategory.Trip);
                 foreach (var t in newCodes)
-                    Em($"Added trip: {t.Code} ({t.StartLabel})", ChangeCategory.Trip);
+                    Emit($"Added trip: {t.Code} ({t.StartLabel})", ChangeCategory.Trip);
                 foreach (var t in remCodes)
-                    Em($"Removed trip: {t.Code} ({t.StartLabel})", ChangeCategory.Trip);
+                    Emit($"Removed trip: {t.Code} ({t.StartLabel})", ChangeCategory.Trip);
                 foreach (var c in changedTrips)
-                    Em($"Trip changed: {c.Code} ({c.StartLabel})", ChangeCategory.Trip);
+                    Emit($"Trip changed: {c.Code} ({c.StartLabel})", ChangeCategory.Trip);
                 foreach (var t in newNonTrip)
-                    Em($"Added schedule code: {t.Code} ({t.StartLabel})", ChangeCategory.Code);
+                    Emit($"Added schedule code: {t.Code} ({t.StartLabel})", ChangeCategory.Code);
                 foreach (var t in remNonTrip)
-                    Em($"Removed schedule code: {t.Code} ({t.StartLabel})", ChangeCategory.Code);
+                    Emit($"Removed schedule code: {t.Code} ({t.StartLabel})", ChangeCategory.Code);
                 foreach (var c in hotelChanges)
-                    Em($"Hotel/transportation change: {c.Code} ({c.StartLabel})", ChangeCategory.Hotel);
+                    Emit($"Hotel/transportation change: {c.Code} ({c.StartLabel})", ChangeCategory.Hotel);
             }
         }
 
         return new ChangeReport(true, prev?.FeedHash ?? "(none)", curFingerprint, msgs, cats, unchanged, added, removed);
     }
 
-    internal static string S(int n) => n == 1 ? "" : "s";
+    internal static string Plural(int n) => n == 1 ? "" : "s";
 
     internal static string SortKeyOf(CalEvent e) =>
         e.Start?.ToString("yyyyMMddHHmm", System.Globalization.CultureInfo.InvariantCulture) ?? "";

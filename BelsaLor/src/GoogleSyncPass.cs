@@ -122,8 +122,7 @@ public static class GoogleSyncPass
             Fail("The stored " + FeedProvider.Current.PasswordShort + " can no longer be decrypted.");
             return SyncResult.Failed;
         }
-        var gCred2 = gCred;
-        if (gCred2 == null)
+        if (gCred == null)
         {
             Logger.Log($"Google sync: no saved {FeedProvider.Current.ServiceName} credential. Open {Product.Current.Name} to set it up.");
             return SyncResult.NoCredential;
@@ -151,13 +150,13 @@ public static class GoogleSyncPass
         // No calendar chosen yet: finish quietly. Never open the browser
         // for a sign-in the user has not asked for, and never write to
         // whatever default calendar the account happens to have.
-        if ((gs.GetValueOrDefault("GoogleCalendarId", "")).Trim().Length == 0)
+        if (gs.GetValueOrDefault("GoogleCalendarId", "").Trim().Length == 0)
         {
             Logger.Log("No Google calendar chosen yet - open " + Product.Current.Name + " and create one. Nothing was downloaded and nothing was created in your Google account.");
             return SyncResult.NoCalendar;
         }
         var gSrc = feed ?? new FeedSource();
-        var (gFetch, gFetchedFresh) = await gSrc.GetAsync(gCred2);
+        var (gFetch, gFetchedFresh) = await gSrc.GetAsync(gCred);
         if (gFetch.Status != VelranexFetcher.FetchStatus.Ok)
         {
             Logger.Log($"Fetch failed [{gFetch.Status}]: {gFetch.Error}");
@@ -184,7 +183,7 @@ public static class GoogleSyncPass
         var gEvents = gSrc.Parse(gFetch.Ics);
 		// The zone the feed declared is remembered whenever it is there and
 		// differs from what was last stored.
-		try { if (FeedClock.Declared && (gs.GetValueOrDefault("FeedZoneId", "")) != FeedClock.ZoneId) AppSettings.Set("FeedZoneId", FeedClock.ZoneId); } catch { }
+		try { if (FeedClock.Declared && gs.GetValueOrDefault("FeedZoneId", "") != FeedClock.ZoneId) AppSettings.Set("FeedZoneId", FeedClock.ZoneId); } catch { }
         Logger.Log($"Feed OK - {gEvents.Count} events parsed from {FeedProvider.Current.ServiceName}." +
                    (gFetchedFresh ? "" : " (reused this pass's download)") +
                    FeedGuard.Accounting(gSrc.Check));
@@ -213,7 +212,7 @@ public static class GoogleSyncPass
         var gStoredFeed = gs.GetValueOrDefault("GoogleFeedHash",   "");
 
         var gCalId       = gs.GetValueOrDefault("GoogleCalendarId", "");
-        var gSigForSkip = DisplaySignature.ApplyGoogle(gs);
+        var gDisplaySig = DisplaySignature.ApplyGoogle(gs);
 		var gHbNeeds = HeartbeatNeedsConnection(AppSettings.GetBool(gs, "Heartbeat", true),
 			gs.GetValueOrDefault("GoogleHeartbeatId", ""),
 			gs.GetValueOrDefault("GoogleHeartbeatStamp", ""),
@@ -222,14 +221,14 @@ public static class GoogleSyncPass
 			gCalId);
 		// An ALERT forces a full pass like a heartbeat does: connecting is
 		// what clears it.
-		var gAlertPending = (gs.GetValueOrDefault("GoogleAlertId", "")).Length > 0;
+		var gAlertPending = gs.GetValueOrDefault("GoogleAlertId", "").Length > 0;
 		// The skip is withheld when the heartbeat or the alert still owes a
 		// connection, or when the written-form signature has changed or a
 		// rewrite was requested.
 		if (ShouldSkipPass(
 			gFeedHash,
 			gStoredFeed,
-			ShouldForceAll(gs.GetValueOrDefault("GoogleDisplaySig", ""), gSigForSkip, forceRewrite),
+			ShouldForceAll(gs.GetValueOrDefault("GoogleDisplaySig", ""), gDisplaySig, forceRewrite),
 			gHbNeeds || gAlertPending))
         {
 			Logger.Log("No changes (fingerprint " + gFeedHash + ") - nothing touched.");
@@ -259,7 +258,6 @@ public static class GoogleSyncPass
         // midnight-all-day toggle, the trips-only split and the trip shape. When the
         // form changed, every event is rewritten and the new signature is recorded
         // after completion.
-        var gDisplaySig = gSigForSkip;
         var gForceAll   = ShouldForceAll(
             gs.GetValueOrDefault("GoogleDisplaySig", ""), gDisplaySig, forceRewrite);
         // forceRewrite is logged ahead of a signature change, so only one reason is given even
@@ -405,10 +403,9 @@ public static class GoogleSyncPass
                 // flood the log. The total still shows up in the summary line.
                 if (gFailed <= 3) 
                     Logger.Log($"  write failed for {e.Code} ({e.StartLabel}): {ex.Message}"); 
-                var stopErr = ex;
                 // The streak is incremented before StopPass sees it, so the first failure is
                 // passed in as 1.
-                if (Transient.StopPass(stopErr, ++gStreak))
+                if (Transient.StopPass(ex, ++gStreak))
                 {
                     Logger.Log(Transient.StopPassLine("Google Calendar", gStreak, ex));
                     gBreaker = true;
@@ -563,14 +560,14 @@ public static class GoogleSyncPass
         return SyncResult.Ok;
 
         }
-        catch (SignInRequiredException sex)
+        catch (SignInRequiredException sx)
         {
             // The token is revoked/expired and no browser is allowed (this may be the
             // unattended scheduled task). Pause Google syncing, say so in the log, and
             // notify once. Other calendars are unaffected.
-            Logger.Log(sex.LogLine());
+            Logger.Log(sx.LogLine());
             Providers.SetSignInRequired("google");
-            Fail(sex.Message);
+            Fail(sx.Message);
             // Settings are loaded fresh here because gs is scoped inside the try block.
             if (AppSettings.GetBool(AppSettings.Load(), "NotifyEnabled", true)
                 && HealthMonitor.Google.MarkSignInToastOnce())
@@ -613,8 +610,8 @@ public static class GoogleSyncPass
                 feedZone = idName.Length > 0 ? TimeZoneInfo.FindSystemTimeZoneById(idName) : TimeZoneInfo.Local;
             }
             catch { feedZone = TimeZoneInfo.Local; }
-            var gOwner = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, feedZone);
-            var today = AlertEvent.Day(gOwner);
+            var local = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, feedZone);
+            var today = AlertEvent.Day(local);
             var existingId = gs.GetValueOrDefault("GoogleAlertId", "");
             var existingKind = gs.GetValueOrDefault("GoogleAlertKind", "");
             var existingDay = gs.GetValueOrDefault("GoogleAlertDay", "");
@@ -626,7 +623,7 @@ public static class GoogleSyncPass
             // different kind goes through at once.
             if (sameAlert && existingDay == today)
                 return;
-            if (sameAlert && gOwner.Hour < 8)
+            if (sameAlert && local.Hour < 8)
                 return;
 
             // The alert goes to the calendar this is written to.
@@ -639,12 +636,12 @@ public static class GoogleSyncPass
 
             using var google = await GoogleSync.ConnectAsync(Path.GetFullPath(credPath), allowPrompt: false);
             google.UseCalendarId(calId);
-            var overnight = FeedClock.Now;
+            var now = FeedClock.Now;
             var id = await google.UpsertAlertAsync(
                 existingId.Length > 0 ? existingId : null,
                 AlertEvent.Title(kind),
                 AlertEvent.Body(kind, SyncStamp.LastLabel()),
-                AlertEvent.Start(overnight), AlertEvent.End(overnight));
+                AlertEvent.Start(now), AlertEvent.End(now));
             // GoogleAlertCal records where the event was written, so ClearAlertAsync can delete it
             // there even after the chosen calendar changes.
             AppSettings.Update(d =>

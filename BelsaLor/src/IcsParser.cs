@@ -84,9 +84,8 @@ public static class IcsParser
         Dictionary<string, (string Params, string Value)>? cur = null;
         var exdates = new List<(string Params, string Value)>();
         var rdates = new List<(string Params, string Value)>();
-        foreach (var raw0 in lines)
+        foreach (var line in lines)
         {
-            var line = raw0;
             if (line == "BEGIN:VEVENT")
             {
                 // A BEGIN while an event is still open is flagged, and the open event is discarded

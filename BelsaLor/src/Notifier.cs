@@ -119,8 +119,8 @@ public static class Notifier
     {
         // The crew-schedule samples are picked by the feed type, not by the product, so the
         // samples follow whichever feed is in use.
-        var google = FeedProvider.Current is VelranexPlusProvider;
-        ShowChanges(google
+        var crewFeed = FeedProvider.Current is VelranexPlusProvider;
+        ShowChanges(crewFeed
             ? new[] { "Added trip: W5TEST (Aug01 08:00)", "Removed schedule code: LSR (Aug02 00:01)",
                       "Hotel/transportation change: W5TEST (Aug01 08:00)", "(this is a TEST notification)" }
             : new[] { "Added: Team meeting (Nov02 09:00)", "Changed: Dentist (Nov03 14:30)",
@@ -137,7 +137,7 @@ public static class Notifier
         // The calendar name and remedy come from the same provider as the label, so the test toast
         // pairs a service with that service's remedy.
         ShowCalendarMissing(def.Label,
-            (google ? "United" : "My calendar") + " (this is a TEST notification)",
+            (crewFeed ? "United" : "My calendar") + " (this is a TEST notification)",
             Providers.CalendarMissingRemedy(def.Id));
         // The note goes at the end of the body here, not in the title as the other tests do.
         ShowSignInRequired(def.Label, "(this is a TEST notification)");

@@ -168,7 +168,7 @@ public sealed class BelsaLorProduct : Product
 
     public override string Name => "BelsaLor";
     /// <summary>
-    /// The folder name differs in case from Name ("BelsaLor" against "BelsaLor"). Changing it moves
+    /// The folder name is the same as Name. Changing it moves
     /// where existing installs look for their settings, licence and logs.
     /// </summary>
     public override string DataFolder => "BelsaLor";

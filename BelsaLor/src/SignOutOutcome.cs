@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace BelsaLor;
 
-/// <summary>What <see cref="SignOutController.TryBegin"/> decided to do, so the
+/// <summary>What <see cref="SignOut"/> did, so the
 /// caller can say something accurate instead of an unconditional success toast.</summary>
 public enum SignOutOutcome
 {
@@ -12,9 +12,8 @@ public enum SignOutOutcome
     /// </summary>
     Done,
 
-    /// <summary>De-registration finished but the server ack could not be confirmed in
-    /// the time allowed. See <see cref="SignOutController.TryBegin"/> for why this
-    /// outcome is distinct from <see cref="Failed"/> even though the connector has
+    /// <summary>Signed out, but the heartbeat marker could not be removed from the
+    /// calendar. Distinct from <see cref="Failed"/>: the provider has
     /// already been signed out by this point.</summary>
     HeartbeatLeftBehind,
 

@@ -113,14 +113,12 @@ public static partial class SyncPass
                 return;
             }
 
-            string cid = AppConfig.ClientId;
-            bool iw = false;
-            // Connects without interaction (iw false), so a background heartbeat never opens a
+            // Connects without interaction, so a background heartbeat never opens a
             // sign-in window.
-            using var gmail = await GraphSync.ConnectAsync(cid, iw);
+            using var graph = await GraphSync.ConnectAsync(AppConfig.ClientId, allowPrompt: false);
             Providers.ClearSignInRequiredIfSet(hcfg, "outlook");         // provider answered - the sign-in is valid again
 
-            var cal = await gmail.TryUseCalendarIdAsync(calId);           // pinned by id, never by name
+            var cal = await graph.TryUseCalendarIdAsync(calId);           // pinned by id, never by name
             if (cal == null)
             {
                 Logger.Log($"Heartbeat skipped: calendar '{calName}' not found.");
@@ -130,7 +128,7 @@ public static partial class SyncPass
             if (!on)
             {
                 // Syncing off: withdraw the reminder rather than keep moving it forward.
-                try { await gmail.DeleteHeartbeatAsync(id); } catch { }
+                try { await graph.DeleteHeartbeatAsync(id); } catch { }
                 // Stored keys are removed even if the delete above failed, so the removal is not
                 // retried every pass.
                 AppSettings.Update(delegate(Dictionary<string, string> d)
@@ -144,12 +142,12 @@ public static partial class SyncPass
                 if (calChanged)
                 {
                     Logger.Log($"Heartbeat: calendar changed - creating a fresh marker in '{calName}'.");
-                    try { await gmail.DeleteHeartbeatAsync(id); } catch { }
+                    try { await graph.DeleteHeartbeatAsync(id); } catch { }
                     // Clearing the id makes the upsert below create a new event in the new
                     // calendar instead of updating the old one.
                     id = "";                  // the stamp no longer decides it: this is a different calendar
                 }
-                string newId = await gmail.UpsertHeartbeatAsync(string.IsNullOrEmpty(id) ? null : id,
+                string newId = await graph.UpsertHeartbeatAsync(string.IsNullOrEmpty(id) ? null : id,
                         Heartbeat.Title(now), Heartbeat.Body("Outlook calendar", now, AppPaths.Log),
                         Heartbeat.Start(now), Heartbeat.End(now));
                 // The calendar is stored by id, which is what the change test above compares
@@ -210,21 +208,19 @@ public static partial class SyncPass
             // Before 8am in the feed zone a repeat of the same kind waits, so a new day's alert
             // does not land overnight.
             if (sameKind && local.Hour < 8) return;                      // once per day, from 8am, unless escalating
-            string calId = (cfg.GetValueOrDefault("CalendarId", "")).Trim();
+            string calId = cfg.GetValueOrDefault("CalendarId", "").Trim();
             if (calId.Length == 0) return;
 
-            string cid = AppConfig.ClientId;
-            bool iw = false;
-            using var gmail = await GraphSync.ConnectAsync(cid, iw);
-            var cal = await gmail.TryUseCalendarIdAsync(calId);
+            using var graph = await GraphSync.ConnectAsync(AppConfig.ClientId, allowPrompt: false);
+            var cal = await graph.TryUseCalendarIdAsync(calId);
             if (cal == null) return;
 
-            DateTime syncedAt = FeedClock.Now;
+            DateTime now = FeedClock.Now;
             string aid = cfg.GetValueOrDefault("OutlookAlertId", "");
             // Reuses the existing alert event when there is one, so a change of kind updates it in
             // place instead of adding a second event.
-            string newId = await gmail.UpsertAlertAsync(hasAlert ? aid : null, AlertEvent.Title(kind), AlertEvent.Body(kind, SyncStamp.LastLabel()),
-                AlertEvent.Start(syncedAt), AlertEvent.End(syncedAt));
+            string newId = await graph.UpsertAlertAsync(hasAlert ? aid : null, AlertEvent.Title(kind), AlertEvent.Body(kind, SyncStamp.LastLabel()),
+                AlertEvent.Start(now), AlertEvent.End(now));
             AppSettings.Update(delegate (Dictionary<string, string> d)
                 { d["OutlookAlertId"] = newId ?? ""; d["OutlookAlertKind"] = kind; d["OutlookAlertDay"] = today; d["OutlookAlertCal"] = calId; });
             Logger.Log($"Alert event raised on the Outlook calendar ({kind}) - it clears itself when the problem is fixed.");
@@ -240,17 +236,15 @@ public static partial class SyncPass
         if (id.Length == 0) return;
         try
         {
-            string alertCal = (cfg.GetValueOrDefault("OutlookAlertCal", "")).Trim();
+            string alertCal = cfg.GetValueOrDefault("OutlookAlertCal", "").Trim();
             // Older entries without a stored alert calendar fall back to the currently chosen
             // calendar.
-            if (alertCal.Length == 0) alertCal = (cfg.GetValueOrDefault("CalendarId", "")).Trim();
+            if (alertCal.Length == 0) alertCal = cfg.GetValueOrDefault("CalendarId", "").Trim();
             if (alertCal.Length > 0)
             {
-                string cid = AppConfig.ClientId;
-                bool iw = false;
-                using var gmail = await GraphSync.ConnectAsync(cid, iw);
-                if (await gmail.TryUseCalendarIdAsync(alertCal) != null)
-                    { try { await gmail.DeleteAlertAsync(id); } catch { } }
+                using var graph = await GraphSync.ConnectAsync(AppConfig.ClientId, allowPrompt: false);
+                if (await graph.TryUseCalendarIdAsync(alertCal) != null)
+                    { try { await graph.DeleteAlertAsync(id); } catch { } }
             }
             // Keys are cleared even when the calendar is gone or the delete failed, so cleanup
             // never loops.

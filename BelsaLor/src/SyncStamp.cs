@@ -36,9 +36,9 @@ public static class SyncStamp
     public static DateTime? Last()                       // latest across providers, else legacy
     {
         DateTime? best = null;
-        foreach (ProviderDef host in Providers.All)
+        foreach (ProviderDef provider in Providers.All)
         {
-            DateTime? t = ReadStamp(AppPaths.LastSyncFor(host.Id));
+            DateTime? t = ReadStamp(AppPaths.LastSyncFor(provider.Id));
             if (t != null && (best == null || t.Value > best.Value)) best = t;
         }
         // Picks the newest time across providers; the legacy file is read only when no provider
@@ -47,7 +47,7 @@ public static class SyncStamp
     }
 
     /// <summary>The last sync displayed in the feed time-zone's own offset, for status text.
-    /// Never "unknown" when a host has one: the bare global reader found no file on an upgrade
+    /// Never "unknown" when a provider has one: the bare global reader found no file on an upgrade
     /// from a pre-per-provider install and reported exactly that, next to a green dot - user-seen.</summary>
     public static string LastLabel()
     {

@@ -1,12 +1,4 @@
 using System;
-using Google;
-using Google.Apis.Auth.OAuth2;
-using Google.Apis.Calendar.v3;
-using Google.Apis.Calendar.v3.Data;
-using Google.Apis.Services;
-using GCalEvent = Google.Apis.Calendar.v3.Data.Event;
-using System.Text.Json;
-using Microsoft.Win32;
 
 namespace BelsaLor
 {

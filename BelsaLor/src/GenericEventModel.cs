@@ -166,9 +166,9 @@ public static class PlainChanges
             // not the raw add/remove totals.
             if (window.Count + changedAll.Count + gone.Count >= bulkThreshold)
             {
-                if (window.Count > 0) Add($"{window.Count} event{ChangeDetector.S(window.Count)} added ({ChangeDetector.RangeLabel(window.Select(ChangeDetector.SortKeyOf))})");
-                if (changedAll.Count > 0) Add($"{changedAll.Count} event{ChangeDetector.S(changedAll.Count)} changed ({ChangeDetector.RangeLabel(changedAll.Select(ChangeDetector.SortKeyOf))})");
-                if (gone.Count > 0) Add($"{gone.Count} event{ChangeDetector.S(gone.Count)} removed ({ChangeDetector.RangeLabel(gone.Select(p => p.SortKey))})");
+                if (window.Count > 0) Add($"{window.Count} event{ChangeDetector.Plural(window.Count)} added ({ChangeDetector.RangeLabel(window.Select(ChangeDetector.SortKeyOf))})");
+                if (changedAll.Count > 0) Add($"{changedAll.Count} event{ChangeDetector.Plural(changedAll.Count)} changed ({ChangeDetector.RangeLabel(changedAll.Select(ChangeDetector.SortKeyOf))})");
+                if (gone.Count > 0) Add($"{gone.Count} event{ChangeDetector.Plural(gone.Count)} removed ({ChangeDetector.RangeLabel(gone.Select(p => p.SortKey))})");
             }
             else
             {
