@@ -401,7 +401,7 @@ public static class GoogleSyncPass
                 gFailed++; 
                 // Only the first three failures get their own log line, so a bad pass does not
                 // flood the log. The total still shows up in the summary line.
-                if (gFailed <= 3) 
+                if (gFailed <= Logger.FirstFailuresLogged) 
                     Logger.Log($"  write failed for {e.Code} ({e.StartLabel}): {ex.Message}"); 
                 // The streak is incremented before StopPass sees it, so the first failure is
                 // passed in as 1.
@@ -453,7 +453,7 @@ public static class GoogleSyncPass
             if (FeedGuard.IsProtected(uid, gCheck.UnreadableUids))
             { gKeptUnreadable++; continue; }
             try { await Transient.RunAsync(() => google.DeleteAsync(eid), "delete " + uid); gDeleted++; }
-            catch (Exception ex) { gFailed++; if (gFailed <= 3) Logger.Log("  delete failed for " + uid + ": " + ex.Message); }
+            catch (Exception ex) { gFailed++; if (gFailed <= Logger.FirstFailuresLogged) Logger.Log("  delete failed for " + uid + ": " + ex.Message); }
         }
 
         Logger.Log(

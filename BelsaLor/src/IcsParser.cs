@@ -123,7 +123,7 @@ public static class IcsParser
                         // the offending line, since a bad line will not go away on retry.
                         dropped++;
                         untracedUids.Add(ev.Uid);
-                        if (dropped <= 3) Logger.Log(
+                        if (dropped <= Logger.FirstFailuresLogged) Logger.Log(
                             "  ignoring an event whose start time could not be read " +
                             $"(uid {ev.Uid}, DTSTART '{cur.GetValueOrDefault("DTSTART").Value}').");
                     }
@@ -160,7 +160,7 @@ public static class IcsParser
         // layer below assumes events are either complete or absent. The check reports it instead.
         if (cur != null) unexpectedNesting = true;
 
-        if (dropped > 3) Logger.Log($"  ...and {dropped - 3} more events whose start times could not be read.");
+        if (dropped > Logger.FirstFailuresLogged) Logger.Log($"  ...and {dropped - Logger.FirstFailuresLogged} more events whose start times could not be read.");
 
         // Lets the check tell a truncated download apart from a complete feed.
         bool endsClosed = ics.TrimEnd().EndsWith("END:VCALENDAR", StringComparison.Ordinal);

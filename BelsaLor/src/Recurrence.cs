@@ -24,7 +24,7 @@ public static class Recurrence
     /// <summary>The expansion window: a week back, so an occasion that began shortly
     /// before today is still seen, up to <see cref="MonthsAhead"/> ahead.</summary>
     public static (DateTime Start, DateTime End) Window(DateTime now)
-        => (now.Date.AddDays(-7), now.Date.AddMonths(MonthsAhead));
+        => (now.Date.AddDays(-AppConfig.KeepPastDays), now.Date.AddMonths(MonthsAhead));
 
     /// <summary>The id for one occurrence of a series. Stable across syncs and
     /// distinct per occurrence.</summary>

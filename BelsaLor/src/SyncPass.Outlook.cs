@@ -159,7 +159,7 @@ public static partial class SyncPass
                 catch (Exception ex)
                 {
                     failed++;
-                    if (failed <= 3) Logger.Log($"  write failed for {e.Code} ({e.StartLabel}): {ex.Message}");
+                    if (failed <= Logger.FirstFailuresLogged) Logger.Log($"  write failed for {e.Code} ({e.StartLabel}): {ex.Message}");
                     if (Transient.StopPass(ex, ++streak))
                     {
                         Logger.Log(Transient.StopPassLine("Outlook", streak, ex));
@@ -181,7 +181,7 @@ public static partial class SyncPass
                 if (check.CutShort || breaker) { held++; continue; }
                 if (FeedGuard.IsProtected(uid, check.UnreadableUids)) { keptUnreadable++; continue; }
                 try { await Transient.RunAsync(() => graph.DeleteAsync(id), "delete " + uid); deleted++; }
-                catch (Exception ex) { failed++; if (failed <= 3) Logger.Log("  delete failed for " + uid + ": " + ex.Message); }
+                catch (Exception ex) { failed++; if (failed <= Logger.FirstFailuresLogged) Logger.Log("  delete failed for " + uid + ": " + ex.Message); }
             }
 
             Logger.Log($"Outlook sync complete - created {created}, updated {updated}, " +

@@ -9,7 +9,7 @@ public static class SyncSchedule
 {
     /// <summary>How often the app compares the feed against Outlook. Starts at five minutes;
     /// <see cref="Apply"/> sets it from the CheckEvery setting, never below five.</summary>
-    public static TimeSpan Interval { get; private set; } = TimeSpan.FromMinutes(5);
+    public static TimeSpan Interval { get; private set; } = TimeSpan.FromMinutes(AppConfig.IntervalMinutes);
 
     public static void Apply(IDictionary<string, string> cfg)
     {
@@ -26,8 +26,8 @@ public static class SyncSchedule
         int n;
         // A missing or non-numeric value falls back to 5; a parsed value below 5 (including 0 or
         // negative) is raised to 5.
-        if (!int.TryParse(SettingsSchema.Effective(cfg, "CheckEvery"), out n)) return 5;
-        return Math.Max(5, n);
+        if (!int.TryParse(SettingsSchema.Effective(cfg, "CheckEvery"), out n)) return AppConfig.IntervalMinutes;
+        return Math.Max(AppConfig.IntervalMinutes, n);
     }
 
     // The settle period after a save: quick enough to feel immediate, long enough to coalesce a

@@ -163,7 +163,7 @@ public static class VelranexFetcher
     // rung answered.
     public static Task<(FetchResult Result, int Rung)> ProbeAsync(VelranexCredential cred, CancellationToken ct = default) =>
         WalkLadderAsync(FeedProvider.Current.Rungs, 0, o => FetchWithAsync(cred, o, ct),
-            () => Task.Delay(TimeSpan.FromSeconds(2), ct));
+            () => Task.Delay(TimeSpan.FromSeconds(AppConfig.ProbeSpacingAttendedSeconds), ct));
 
     // ---- one timeout for a process, another for a generation --------------------------------
 
@@ -181,7 +181,7 @@ public static class VelranexFetcher
 
         var (result, rung) = await WalkLadderAsync(rungs, start,
             o => FetchWithAsync(cred, o, ct, ignoreBackoff),
-            () => Task.Delay(TimeSpan.FromSeconds(30), ct));
+            () => Task.Delay(TimeSpan.FromSeconds(AppConfig.ProbeSpacingUnattendedSeconds), ct));
 
         if (result.Status == FetchStatus.Ok && rung != start)
         {
@@ -341,7 +341,7 @@ public static class VelranexFetcher
 
     // Escalating. 15 minutes covers the common case, an hour once it recurs.
     public static TimeSpan BackoffFor(int level) =>
-        TimeSpan.FromMinutes(level <= 1 ? 15 : 60);
+        TimeSpan.FromMinutes(level <= 1 ? AppConfig.BlockedFirstMinutes : AppConfig.BlockedThenMinutes);
 
     // True while a previously recorded stop is still in force. A vanished stamp means go.
     public static bool IsBlockedAt(DateTime now, DateTime? until) =>
@@ -460,9 +460,9 @@ public static class VelranexFetcher
     // can be a wake-up race, so it still costs nothing.
     public static TimeSpan QuietBackoffFor(int misses) => misses switch
     {
-        < 3 => TimeSpan.Zero, // tolerate a blip: one miss costs nothing
-        < 27 => TimeSpan.FromMinutes(60), // short enough to notice a real change within the same day
-        _ => TimeSpan.FromMinutes(720) // and a couple of times a day after that
+        < AppConfig.QuietAfterMisses => TimeSpan.Zero, // tolerate a blip: one miss costs nothing
+        < AppConfig.QuietAfterMisses + AppConfig.QuietHourlyMisses => TimeSpan.FromMinutes(AppConfig.QuietFirstMinutes), // short enough to notice a real change within the same day
+        _ => TimeSpan.FromMinutes(AppConfig.QuietThenMinutes) // and a couple of times a day after that
     };
 
     // The stamp records which address it is about. Everything written before that field
