@@ -37,4 +37,4 @@ public sealed record ChangeReport(
         }
         return shown;
     }
-};
+}
