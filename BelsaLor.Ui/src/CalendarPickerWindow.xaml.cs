@@ -47,30 +47,20 @@ public partial class CalendarPickerWindow {
         Ui.Apply(this);
 
         var statusText = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
-        EventHandler paintStatus = (_,
-                                                              _) => {
-                                                                  // Busy wording appears in green and fully opaque.
-                                                                  // Any other wording drops back to the inherited
-                                                                  // colour at 0.7 opacity.
-                                                                  if ( SettingsWindow.IsBusyText(
-                                                                          Status.Text
-                                                                      ) ) {
-                                                                      Status.Foreground
-                                                                          = new SolidColorBrush(
-                                                                              ( Color ) ColorConverter.ConvertFromString(
-                                                                                  "#107C10"
-                                                                              )
-                                                                          );
+        EventHandler paintStatus = (_, _) => {
+            // Busy wording appears in green and fully opaque.
+            // Any other wording drops back to the inherited
+            // colour at 0.7 opacity.
+            if ( SettingsWindow.IsBusyText(Status.Text) ) {
+                Status.Foreground = new SolidColorBrush(( Color ) ColorConverter.ConvertFromString("#107C10"));
 
-                                                                      Status.Opacity = 1;
-                                                                  } else {
-                                                                      Status.ClearValue(
-                                                                          TextBlock.ForegroundProperty
-                                                                      );
+                Status.Opacity = 1;
+            } else {
+                Status.ClearValue(TextBlock.ForegroundProperty);
 
-                                                                      Status.Opacity = 0.7;
-                                                                  }
-                                                              };
+                Status.Opacity = 0.7;
+            }
+        };
         statusText.AddValueChanged(Status, paintStatus);
         // The descriptor holds its handlers for good, so this one goes when the window closes.
         Closed += (_, _) => statusText.RemoveValueChanged(Status, paintStatus);
@@ -88,28 +78,18 @@ public partial class CalendarPickerWindow {
             EverythingNote.Text = _offer.Note;
         }
 
-        NewName.TextChanged += (_,
-                                _) => { CreateButton.IsEnabled = !_creating && NewName.Text.Trim().Length > 0; };
+        NewName.TextChanged += (_, _) => { CreateButton.IsEnabled = !_creating && NewName.Text.Trim().Length > 0; };
 
-        CalendarList.SelectionChanged += (_,
-                                          _) => {
-                                              UseButton.IsEnabled = CalendarList.SelectedItem
-                                                is Choice;
-                                          };
+        CalendarList.SelectionChanged += (_, _) => { UseButton.IsEnabled = CalendarList.SelectedItem is Choice; };
 
         // Loading waits until the window has been shown, so Busy and Status are on screen while
         // the calendars are fetched.
-        Loaded += async (_,
-                         _) => await LoadAsync();
+        Loaded += async (_, _) => await LoadAsync();
     }
 
     private async Task LoadAsync() {
         try {
-            var clientId = AppConfig.ClientId;
-
-            const Boolean silent = true;
-
-            using var graph = await GraphSync.ConnectAsync(clientId, silent);
+            using var graph = await GraphSync.ConnectAsync(AppConfig.ClientId, allowPrompt: true);
 
             Status.Text = $"Signed in as {graph.SignedInAs}";
 
@@ -176,11 +156,7 @@ public partial class CalendarPickerWindow {
         _creating              = true;
 
         try {
-            var clientId = AppConfig.ClientId;
-
-            const Boolean silent = true;
-
-            using var graph = await GraphSync.ConnectAsync(clientId, silent);
+            using var graph = await GraphSync.ConnectAsync(AppConfig.ClientId, allowPrompt: true);
 
             var existing = await graph.ListCalendarsAsync();
 
@@ -229,7 +205,7 @@ public partial class CalendarPickerWindow {
                     } catch (Exception ex) {
                         failed++;
 
-                        if ( failed <= 3 ) {
+                        if ( failed <= Logger.FirstFailuresLogged ) {
                             Logger.Log($"Calendar create: write failed for {ev.Code} " + $"({ev.StartLabel}): {ex.Message}");
                         }
                     }
@@ -351,15 +327,13 @@ public partial class CalendarPickerWindow {
             // events". The age is added only when a change date is known.
             var detail = new List<String>();
 
-            {
-                detail.Add($"{Count} event{( Count == 1
-                               ? ""
-                               : "s" )}");
-            }
+            detail.Add($"{Count} event{( Count == 1
+                           ? ""
+                           : "s" )}");
 
-            { if (LastModified is { } modified) {
+            if ( LastModified is { } modified ) {
                 detail.Add("updated " + StatusReport.AgeLabelFor(modified));
-            } }
+            }
 
             var line = $"{Name}  —  {String.Join(", ", detail)}";
 

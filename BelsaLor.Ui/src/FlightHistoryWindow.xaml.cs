@@ -176,24 +176,24 @@ public partial class FlightHistoryWindow : Window
                     Show(false, "google_credentials.json not found - Google sync is not set up on this PC yet. Nothing was written.");
                     return;
                 }
-                var google_ = await GoogleSync.ConnectAsync(Path.GetFullPath(credentials),
+                var googleSync = await GoogleSync.ConnectAsync(Path.GetFullPath(credentials),
                     allowPrompt: true, CancellationToken.None);
-                connection = google_;
+                connection = googleSync;
                 // Checked before UseCalendarId so a deleted calendar is reported through ShowGone
                 // instead of being written to.
-                if (await google_.IsCalendarGoneAsync(calId, CancellationToken.None))
+                if (await googleSync.IsCalendarGoneAsync(calId, CancellationToken.None))
                 {
                     ShowGone(provider, label, calName);
                     return;
                 }
-                google_.UseCalendarId(calId);
+                googleSync.UseCalendarId(calId);
                 DisplaySignature.ApplyGoogle(cfg);
 
-                var owned = await google_.GetOwnedEventsAsync(CancellationToken.None);
+                var owned = await googleSync.GetOwnedEventsAsync(CancellationToken.None);
                 // Missing compares the archive against the keys of events already in the calendar,
                 // so pressing the button again only retries what is still absent.
                 missing = HistoryRestore.Missing(archive, owned.Keys);
-                create = ev => google_.CreateAsync(ev, CancellationToken.None);
+                create = ev => googleSync.CreateAsync(ev, CancellationToken.None);
             }
             else
             {
@@ -233,7 +233,7 @@ public partial class FlightHistoryWindow : Window
                     failed++;
                     // Only the first three failures are logged in detail; later ones are still
                     // counted in failed and reported in the summary below.
-                    if (failed <= 3) Logger.Log($"History put-back: write failed for {ev.Code} ({ev.StartLabel}): {wex.Message}");
+                    if (failed <= Logger.FirstFailuresLogged) Logger.Log($"History put-back: write failed for {ev.Code} ({ev.StartLabel}): {wex.Message}");
                 }
                 // Refreshes the progress text every fifth attempt and once more on the last, so
                 // the final count always shows; e.g. 12 missing shows 5, 10 and 12 of 12.

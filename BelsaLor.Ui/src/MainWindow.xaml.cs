@@ -516,7 +516,7 @@ public partial class MainWindow : Window
                 // Never synced and up to date are in here too, so a setup that is not finished
                 // yet still gets its button. What is still needed is decided in one place,
                 // SetupState.
-                switch (SetupState.Needs(settings, credentialStored: VelranexFetcher.LoadCredentialDetailed().Item2 == VelranexFetcher.CredentialStatus.Ok))
+                switch (SetupState.Needs(settings, credentialStored: VelranexFetcher.LoadCredentialDetailed().Status == VelranexFetcher.CredentialStatus.Ok))
                 {
                     case SyncPrompt.Credentials:
                         _fix = FixAction.Password;

@@ -5,14 +5,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Brush = System.Windows.Media.Brush;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
-using MsgBox = System.Windows.MessageBox;
-using MsgBoxButton = System.Windows.MessageBoxButton;
-using MsgBoxImage = System.Windows.MessageBoxImage;
-using MsgBoxResult = System.Windows.MessageBoxResult;
-using Button = System.Windows.Controls.Button;
 
 namespace BelsaLor.App;
 
@@ -142,15 +136,14 @@ public partial class RebuildWindow : Window
 
         try
         {
-            var (clientId, shared) = (AppConfig.ClientId, true);
-            using var graph = await GraphSync.ConnectAsync(clientId, shared);
+            using var graph = await GraphSync.ConnectAsync(AppConfig.ClientId, allowPrompt: true);
 
             // A second sync onto a leftover calendar of the same name is exactly the
             // state this window exists to prevent, so refuse rather than proceed.
             var existing = await graph.ListCalendarsAsync();
             // The name check ignores case, so "Trips" blocks "trips". Returning here comes before
             // any calendar is created or any state is changed.
-            if (existing.Exists(c => string.Equals(c.Item2, name, StringComparison.OrdinalIgnoreCase)))
+            if (existing.Exists(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)))
             {
                 Show(false, $"A calendar named '{name}' already exists in Outlook. Outlook allows " +
                     $"two calendars to share a name, so this may not be the one {Product.Current.Name} " +
@@ -194,7 +187,7 @@ public partial class RebuildWindow : Window
                         catch (Exception ex)
                         {
                             failed++;
-                            if (failed <= 3) Logger.Log($"Rebuild: write failed for {past.Code} ({past.StartLabel}): {ex.Message}");
+                            if (failed <= Logger.FirstFailuresLogged) Logger.Log($"Rebuild: write failed for {past.Code} ({past.StartLabel}): {ex.Message}");
                         }
                         // Progress updates every 20 events attempted, counting failures too. For
                         // example, with 250 events the user sees updates at 20, 40 and so on up to

@@ -292,7 +292,6 @@ public partial class SettingsWindow : Window
             button.Content = "Rewriting…";
             // Say what is being waited for, not just that it is.
             SayFooter("Rewriting every event - this can take a minute.", bad: false);
-            // Through the same invocation record the Sync now button uses.
             try
             {
                 // This is the same invocation record the Sync now button uses.
@@ -335,8 +334,7 @@ public partial class SettingsWindow : Window
         var button = new Button { Content = "Send test…", Padding = new Thickness(12, 4, 12, 4) };
         button.Click += async (_, _) =>
         {
-            // The count is fixed; it is not read back from Notifier.ShowTest.
-            const int samples = 7;
+            const int samples = Notifier.TestShapeCount;
             try
             {
                 Notifier.ShowTest();
@@ -345,12 +343,12 @@ public partial class SettingsWindow : Window
                     $"if none appeared, check Windows notification settings for {Product.Current.Name}.", bad: false);
 
                 // Email gets its own sample, through the same senders every real change goes through.
-                var send = AppSettings.Load();
+                var cfg = AppSettings.Load();
                 // Email is tested only when it is on. The second footer line replaces the first
                 // and goes red if the test email was not sent.
-                if (ChangeEmail.On(send))
+                if (ChangeEmail.On(cfg))
                 {
-                    var (sent, message) = await ChangeEmail.SendTestAsync(send);
+                    var (sent, message) = await ChangeEmail.SendTestAsync(cfg);
                     SayFooter($"{samples} sample notifications sent. " + message, bad: !sent);
                     PaintEmailStatus();
                 }
@@ -384,7 +382,7 @@ public partial class SettingsWindow : Window
         head.Children.Add(label);
 
         // Only an Ok status counts as set up; any other credential status offers "Set up…".
-        var buttonLabel = VelranexFetcher.LoadCredentialDetailed().Item2 == VelranexFetcher.CredentialStatus.Ok ? "Change…" : "Set up…";
+        var buttonLabel = VelranexFetcher.LoadCredentialDetailed().Status == VelranexFetcher.CredentialStatus.Ok ? "Change…" : "Set up…";
         var note = new TextBlock
         {
             Text = CredentialNote(buttonLabel),
@@ -906,7 +904,7 @@ public partial class SettingsWindow : Window
                     SubscriptionState.Trial => "Free trial",
                     _ => "No license key yet"
                 };
-                var signedIn = VelranexFetcher.LoadCredentialDetailed().Item2 == VelranexFetcher.CredentialStatus.Ok;
+                var signedIn = VelranexFetcher.LoadCredentialDetailed().Status == VelranexFetcher.CredentialStatus.Ok;
                 return license + (signedIn ? Ui.T("  ·  signed in to VELRANEX+") : Ui.T("  ·  VELRANEX+ sign-in needed"));
             }
             case SettingGroup.Running:
@@ -1618,8 +1616,8 @@ public partial class SettingsWindow : Window
             {
                 // Settings are loaded again at click time, not captured when the row was built,
                 // because other rows may have saved since.
-                var (ticked_, line) = await ChangeEmail.TurnOnAsync(AppSettings.Load());
-                if (!ticked_)
+                var (ticked, line) = await ChangeEmail.TurnOnAsync(AppSettings.Load());
+                if (!ticked)
                 {
                     // Turned back off because the account could not be set up - show why
                     // rather than a checkbox that silently ends up where it started.
@@ -1689,7 +1687,7 @@ public partial class SettingsWindow : Window
         // When the reminder is off, the list shows the remembered minutes, disabled, so ticking
         // the box writes back exactly what is on screen.
         var lastGood = on ? value : last;
-        var values = SettingsSchema.Picks(def.Key).Select(pick => pick.Item2).ToList();
+        var values = SettingsSchema.Picks(def.Key).Select(pick => pick.Value).ToList();
 
         var box = new ComboBox { Width = 150, IsEnabled = on, VerticalAlignment = VerticalAlignment.Center };
         foreach (var (text, _) in SettingsSchema.Picks(def.Key))

@@ -232,7 +232,7 @@ public class App : Application
             SyncSchedule.Apply(AppSettings.Load());
             // The loop starts before the wake timer so the wake's PassCompleted handler and
             // LastCompleted refer to a running loop.
-            Loop = new SyncLoop(null, null, null, null);
+            Loop = new SyncLoop();
             // Every pass repaints the status, so the window never keeps
             // showing stale numbers.
             Loop.PassCompleted += _ =>
@@ -394,7 +394,7 @@ public class App : Application
             var host = "";
             // Probing the credential's own host tests the route the pass will use; with no host
             // the default probes alone decide.
-            try { host = NetworkReady.HostOf(VelranexFetcher.LoadCredentialDetailed().Item1?.Url); }
+            try { host = NetworkReady.HostOf(VelranexFetcher.LoadCredentialDetailed().Credential?.Url); }
             catch { /* no credential host; wait on the default probes */ }
             var (up, waited) = await NetworkReady.WaitAsync(
                 NetworkReady.Production(host), NetworkReady.MaxWait, NetworkReady.Poll, null, CancellationToken.None);

@@ -398,7 +398,7 @@ public partial class GoogleCalendarWindow : Window
                         failed++;
                         // Only the first three failures are logged one by one, so a large failing
                         // restore cannot flood the log; the total is logged once after the loop.
-                        if (failed <= 3) Logger.Log($"Google restore: write failed for {ev.Code} ({ev.StartLabel}): {ex.Message}");
+                        if (failed <= Logger.FirstFailuresLogged) Logger.Log($"Google restore: write failed for {ev.Code} ({ev.StartLabel}): {ex.Message}");
                     }
 
                     // Progress is shown every 20 events counted, failed or not; the last partial
