@@ -12,8 +12,8 @@ internal static class Program
     private static int Main()
     {
         // Assign edition and feed before creating the app, which may read them.
-        BelsaLor.Product.Current = PortalCalProduct.Instance;
-        BelsaLor.FeedProvider.Current = GenericFeedProvider.Instance;
+        Product.Current = PortalCalProduct.Instance;
+        FeedProvider.Current = GenericFeedProvider.Instance;
 
         var app = new BelsaLor.App.App();
         return app.Run();
